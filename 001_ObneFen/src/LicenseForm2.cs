@@ -1,0 +1,362 @@
+using System;
+using System.ComponentModel;
+using System.Drawing;
+using System.Windows.Forms;
+using Shared;
+
+/// <summary>
+/// Displays the licence held by a LicenseManager, with an update request and status messages.
+/// </summary>
+public sealed class LicenseForm2 : Form
+{
+    private IContainer components;
+    private Button btnClose;
+    private Button btnRefresh;
+    private Label label11;
+    private Label lbCustomer;
+    private Label lbl_Note;
+    private Label lb_Note;
+    private Label lbZus;
+    private Label lb_Zus;
+    private Label lb_Ip;
+    private Label lb_ValidToString;
+    private Label lbl_ValidTo;
+    private TextBox tbMessages;
+    private Label lb_Customer;
+    private GroupBox gbLizenz;
+    private System.Windows.Forms.TableLayoutPanel tableLayoutPanel;
+    private Label label1;
+    /// <summary>
+    /// Load and the refresh button use whichever manager is set at that moment, so SetLicenseData
+    /// must be called before the form loads.
+    /// </summary>
+    private LicenseManager _remoteDisplayWindowsFormHelper;
+
+
+    public LicenseForm2()
+    {
+        InitializeComponent();
+        _remoteDisplayWindowsFormHelper = new LicenseManager();
+    }
+
+    public LicenseManager GetLicenseData()
+    {
+        return _remoteDisplayWindowsFormHelper;
+    }
+    public void SetLicenseData(LicenseManager a)
+    {
+        _remoteDisplayWindowsFormHelper = a;
+    }
+
+    protected override void Dispose(bool disposing)
+    {
+        if (disposing)
+        {
+            if (components != null)
+            {
+                components.Dispose();
+            }
+        }
+        base.Dispose(disposing);
+    }
+
+    #region Windows Form Designer generated code
+    private void InitializeComponent()
+    {
+        ComponentResourceManager resources = new ComponentResourceManager(typeof(LicenseForm2));
+        this.btnClose = new Button();
+        this.btnRefresh = new Button();
+        this.label11 = new Label();
+        this.lbl_Note = new Label();
+        this.lb_Note = new Label();
+        this.lbZus = new Label();
+        this.lb_Zus = new Label();
+        this.lb_Ip = new Label();
+        this.lbl_ValidTo = new Label();
+        this.tbMessages = new TextBox();
+        this.lb_Customer = new Label();
+        this.lb_ValidToString = new Label();
+        this.lbCustomer = new Label();
+        this.gbLizenz = new GroupBox();
+        this.tableLayoutPanel = new System.Windows.Forms.TableLayoutPanel();
+        this.label1 = new Label();
+        this.gbLizenz.SuspendLayout();
+        this.tableLayoutPanel.SuspendLayout();
+        this.SuspendLayout();
+        // 
+        // btnClose
+        // 
+        this.btnClose.Location = new Point(291, 325);
+        this.btnClose.Name = ba.aaw(555715722);
+        this.btnClose.Size = new Size(75, 23);
+        this.btnClose.TabIndex = 0;
+        this.btnClose.Text = ba.aaw(555731693);
+        this.btnClose.UseVisualStyleBackColor = true;
+        this.btnClose.Click += new EventHandler(this.btnClose_Click);
+        // 
+        // btnRefresh
+        // 
+        this.btnRefresh.Location = new Point(30, 325);
+        this.btnRefresh.Name = ba.aaw(555715743);
+        this.btnRefresh.Size = new Size(117, 23);
+        this.btnRefresh.TabIndex = 1;
+        this.btnRefresh.Text = ba.aaw(555715759);
+        this.btnRefresh.UseVisualStyleBackColor = true;
+        this.btnRefresh.Click += new EventHandler(this.btnRefresh_Click);
+        // 
+        // label11
+        // 
+        this.label11.AutoSize = true;
+        this.label11.BackColor = Color.Transparent;
+        this.label11.Location = new Point(18, 20);
+        this.label11.Name = ba.aaw(555715781);
+        this.label11.Size = new Size(76, 13);
+        this.label11.TabIndex = 2;
+        this.label11.Text = ba.aaw(555715793);
+        // 
+        // lbl_Note
+        // 
+        this.lbl_Note.AutoSize = true;
+        this.lbl_Note.BackColor = Color.Transparent;
+        this.lbl_Note.Location = new Point(18, 40);
+        this.lbl_Note.Name = ba.aaw(555715820);
+        this.lbl_Note.Size = new Size(79, 13);
+        this.lbl_Note.TabIndex = 3;
+        this.lbl_Note.Text = ba.aaw(555715833);
+        // 
+        // lb_Note
+        // 
+        this.lb_Note.AutoSize = true;
+        this.lb_Note.BackColor = Color.Transparent;
+        this.lb_Note.Location = new Point(18, 60);
+        this.lb_Note.Name = ba.aaw(555715863);
+        this.lb_Note.Size = new Size(82, 13);
+        this.lb_Note.TabIndex = 4;
+        this.lb_Note.Text = ba.aaw(555715875);
+        // 
+        // lbZus
+        // 
+        this.lbZus.AutoSize = true;
+        this.lbZus.BackColor = Color.Transparent;
+        this.lbZus.Location = new Point(119, 20);
+        this.lbZus.Name = ba.aaw(555715896);
+        this.lbZus.Size = new Size(13, 13);
+        this.lbZus.TabIndex = 5;
+        this.lbZus.Text = ba.aaw(555715913);
+        // 
+        // lb_Zus
+        // 
+        this.lb_Zus.AutoSize = true;
+        this.lb_Zus.BackColor = Color.Transparent;
+        this.lb_Zus.Location = new Point(119, 40);
+        this.lb_Zus.Name = ba.aaw(555715921);
+        this.lb_Zus.Size = new Size(13, 13);
+        this.lb_Zus.TabIndex = 6;
+        this.lb_Zus.Text = ba.aaw(555715913);
+        // 
+        // lb_Ip
+        // 
+        this.lb_Ip.AutoSize = true;
+        this.lb_Ip.BackColor = Color.Transparent;
+        this.lb_Ip.Location = new Point(119, 60);
+        this.lb_Ip.Name = ba.aaw(555715943);
+        this.lb_Ip.Size = new Size(10, 13);
+        this.lb_Ip.TabIndex = 7;
+        this.lb_Ip.Text = ba.aaw(555715682);
+        // 
+        // lbl_ValidTo
+        // 
+        this.lbl_ValidTo.AutoSize = true;
+        this.lbl_ValidTo.BackColor = Color.Transparent;
+        this.lbl_ValidTo.Location = new Point(27, 233);
+        this.lbl_ValidTo.Name = ba.aaw(555715956);
+        this.lbl_ValidTo.Size = new Size(80, 13);
+        this.lbl_ValidTo.TabIndex = 8;
+        this.lbl_ValidTo.Text = ba.aaw(555715968);
+        // 
+        // tbMessages
+        // 
+        this.tbMessages.Location = new Point(47, 249);
+        this.tbMessages.Multiline = true;
+        this.tbMessages.Name = ba.aaw(555715998);
+        this.tbMessages.ReadOnly = true;
+        this.tbMessages.ScrollBars = ScrollBars.Vertical;
+        this.tbMessages.Size = new Size(300, 58);
+        this.tbMessages.TabIndex = 10;
+        // 
+        // lb_Customer
+        // 
+        this.lb_Customer.AutoSize = true;
+        this.lb_Customer.BackColor = Color.Transparent;
+        this.lb_Customer.Location = new Point(119, 0);
+        this.lb_Customer.Name = ba.aaw(555716015);
+        this.lb_Customer.Size = new Size(10, 13);
+        this.lb_Customer.TabIndex = 12;
+        this.lb_Customer.Text = ba.aaw(555715682);
+        // 
+        // lb_ValidToString
+        // 
+        this.lb_ValidToString.AutoSize = true;
+        this.lb_ValidToString.BackColor = Color.Transparent;
+        this.lb_ValidToString.Location = new Point(152, 211);
+        this.lb_ValidToString.Name = ba.aaw(555716037);
+        this.lb_ValidToString.Size = new Size(10, 13);
+        this.lb_ValidToString.TabIndex = 14;
+        this.lb_ValidToString.Text = ba.aaw(555715682);
+        // 
+        // lbCustomer
+        // 
+        this.lbCustomer.AutoSize = true;
+        this.lbCustomer.BackColor = Color.Transparent;
+        this.lbCustomer.Location = new Point(27, 211);
+        this.lbCustomer.Name = ba.aaw(555716049);
+        this.lbCustomer.Size = new Size(73, 13);
+        this.lbCustomer.TabIndex = 13;
+        this.lbCustomer.Text = ba.aaw(555716072);
+        // 
+        // gbLizenz
+        // 
+        this.gbLizenz.BackColor = Color.Transparent;
+        this.gbLizenz.Controls.Add(this.tableLayoutPanel);
+        this.gbLizenz.Location = new Point(30, 89);
+        this.gbLizenz.Name = ba.aaw(555715076);
+        this.gbLizenz.Size = new Size(336, 108);
+        this.gbLizenz.TabIndex = 15;
+        this.gbLizenz.TabStop = false;
+        this.gbLizenz.Text = ba.aaw(555715088);
+        // 
+        // tableLayoutPanel
+        // 
+        this.tableLayoutPanel.ColumnCount = 3;
+        this.tableLayoutPanel.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Absolute, 15F));
+        this.tableLayoutPanel.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Absolute, 101F));
+        this.tableLayoutPanel.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Percent, 100F));
+        this.tableLayoutPanel.Controls.Add(this.label1, 1, 0);
+        this.tableLayoutPanel.Controls.Add(this.label11, 1, 1);
+        this.tableLayoutPanel.Controls.Add(this.lbl_Note, 1, 2);
+        this.tableLayoutPanel.Controls.Add(this.lb_Customer, 2, 0);
+        this.tableLayoutPanel.Controls.Add(this.lb_Note, 1, 3);
+        this.tableLayoutPanel.Controls.Add(this.lb_Ip, 2, 3);
+        this.tableLayoutPanel.Controls.Add(this.lbZus, 2, 1);
+        this.tableLayoutPanel.Controls.Add(this.lb_Zus, 2, 2);
+        this.tableLayoutPanel.Dock = System.Windows.Forms.DockStyle.Top;
+        this.tableLayoutPanel.Location = new Point(3, 16);
+        this.tableLayoutPanel.Name = ba.aaw(555745011);
+        this.tableLayoutPanel.RowCount = 5;
+        this.tableLayoutPanel.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Absolute, 20F));
+        this.tableLayoutPanel.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Absolute, 20F));
+        this.tableLayoutPanel.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Absolute, 20F));
+        this.tableLayoutPanel.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Absolute, 20F));
+        this.tableLayoutPanel.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Absolute, 15F));
+        this.tableLayoutPanel.Size = new Size(330, 86);
+        this.tableLayoutPanel.TabIndex = 0;
+        // 
+        // label1
+        // 
+        this.label1.AutoSize = true;
+        this.label1.BackColor = Color.Transparent;
+        this.label1.Location = new Point(18, 0);
+        this.label1.Name = ba.aaw(555715118);
+        this.label1.Size = new Size(81, 13);
+        this.label1.TabIndex = 11;
+        this.label1.Text = ba.aaw(555715139);
+        // 
+        // LicenseForm2
+        // 
+        this.AutoScaleDimensions = new SizeF(6F, 13F);
+        this.AutoScaleMode = AutoScaleMode.Font;
+        this.BackgroundImage = ImageResources.fh();
+        this.ClientSize = new Size(390, 352);
+        this.Controls.Add(this.gbLizenz);
+        this.Controls.Add(this.lb_ValidToString);
+        this.Controls.Add(this.lbCustomer);
+        this.Controls.Add(this.tbMessages);
+        this.Controls.Add(this.lbl_ValidTo);
+        this.Controls.Add(this.btnRefresh);
+        this.Controls.Add(this.btnClose);
+        FormBorderStyle = FormBorderStyle.FixedSingle;
+        this.Icon = (Icon)resources.GetObject(ba.aaw(555732464));
+        this.MaximizeBox = false;
+        this.MaximumSize = new Size(396, 380);
+        this.MinimumSize = new Size(396, 380);
+        this.Name = ba.aaw(555715161);
+        this.SizeGripStyle = SizeGripStyle.Hide;
+        this.Text = ba.aaw(555715176);
+        this.FormClosing += new FormClosingEventHandler(this.CustomerPanelMainForm_FormClosing);
+        this.Load += new EventHandler(this.CustomerPanelMainForm_Load);
+        this.gbLizenz.ResumeLayout(false);
+        this.tableLayoutPanel.ResumeLayout(false);
+        this.tableLayoutPanel.PerformLayout();
+        this.ResumeLayout(false);
+        this.PerformLayout();
+    }
+    #endregion
+
+    private static TraceLog log = TraceLog.getLogger(ba.aaw(555715710), ba.aaw(555732499));
+    private void CustomerPanelMainForm_Load(object sender, EventArgs e)
+    {
+        GetLicenseData().Load();
+        RefreshLicenseView();
+    }
+
+    private void CustomerPanelMainForm_FormClosing(object sender, FormClosingEventArgs e)
+    {
+    }
+    private void btnClose_Click(object sender, EventArgs e)
+    {
+        this.Close();
+    }
+
+    private void btnRefresh_Click(object sender, EventArgs e)
+    {
+        // The update runs on the UI thread, and the wait cursor shows while it blocks.
+        this.Cursor = Cursors.WaitCursor;
+        GetLicenseData().RequestUpdate();
+        RefreshLicenseView();
+        this.Cursor = Cursors.Default;
+    }
+
+  
+    public void RefreshLicenseView()
+    {
+        // Every field is cleared first so that a missing licence or customer leaves no value from
+        // an earlier refresh.
+        UpdateControl(lbZus, ba.aaw(555715682), lbZus.BackColor, lbZus.ForeColor);
+        UpdateControl(lb_Zus, ba.aaw(555715682), lb_Zus.BackColor, lb_Zus.ForeColor);
+        UpdateControl(lb_Ip, ba.aaw(555715682), lb_Ip.BackColor, lb_Ip.ForeColor);
+        UpdateControl(lb_ValidToString, ba.aaw(555715682), lb_ValidToString.BackColor, lb_ValidToString.ForeColor);
+        UpdateControl(lb_Customer, string.Empty, lb_Customer.BackColor, lb_Customer.ForeColor);
+        UpdateControl(label1, string.Empty, label1.BackColor, label1.ForeColor);
+
+        if (GetLicenseData().License == null)
+        {
+            UpdateControl(tbMessages, ba.aaw(555715202), System.Drawing.Color.Salmon, System.Drawing.Color.Black);
+        }
+        else
+        {
+            // The customer caption appears only together with a non-empty customer name.
+            if (!string.IsNullOrEmpty(GetLicenseData().License.Customer))
+            {
+                UpdateControl(lb_Customer, GetLicenseData().License.Customer, lb_Customer.BackColor, lb_Customer.ForeColor);
+                UpdateControl(label1, ba.aaw(555715139), label1.BackColor, label1.ForeColor);
+            }
+            UpdateControl(lbZus, GetLicenseData().License.code, lbZus.BackColor, lbZus.ForeColor);
+            UpdateControl(lb_Zus, GetLicenseData().License.MaxUser.ToString(), lb_Zus.BackColor, lb_Zus.ForeColor);
+            UpdateControl(lb_Ip, GetLicenseData().License.ExpireDate.ToString(), lb_Ip.BackColor, lb_Ip.ForeColor);
+            UpdateControl(lb_ValidToString, GetLicenseData().LicenseDate.ToString(), lb_ValidToString.BackColor, lb_ValidToString.ForeColor);
+            UpdateControl(tbMessages, string.Empty, tbMessages.BackColor, tbMessages.ForeColor);
+
+            GetLicenseData().ShowStatus(tbMessages, GetLicenseData().BuildMessages(GetLicenseData().License));
+        }
+    }
+
+    /// <summary>
+    /// Callers pass a control's current colours to change only its text.
+    /// </summary>
+    public void UpdateControl(Control c, string s, System.Drawing.Color ct, System.Drawing.Color cf)
+    {
+        c.Text = s;
+        c.BackColor = ct;
+        c.ForeColor = cf;
+    }
+}
