@@ -253,7 +253,7 @@ namespace Shared
 						if (result != null) 
 						  {
 							switch(result.Code)
-							{ case Result.ResultCode.Succeeded: 
+							{ case Result.ResultCode.Ok: 
 								resobj=result.Value;
 								break; 
 							  default: resobj = null; break;}
