@@ -256,7 +256,7 @@ namespace Shared
 				// how clients learn the nonce before sending a real request.
 				if ((!ByteArrayCompare(cmsg.Nonce, Nonce)) || (cmsg.MType == MsgType.Get && cmsg.Msg.typeId == DataTypeID.Nonce )) {
 					// serve new nonce
-					BeldetroDrvNonce nonce = new BeldetroDrvNonce(Nonce);
+					BeldetroDrvNonce nonce = new BeldetroDrvNonce(Nonce, 0);
 					BeldetroDrvCryptMsg rmsg = new BeldetroDrvCryptMsg(keys, MsgType.Set, nonce, Nonce);
 
 					ns.Write(rmsg.serialBytes, 0, rmsg.serialBytes.Length);
