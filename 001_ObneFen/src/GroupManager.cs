@@ -815,8 +815,8 @@ public sealed class GroupManager
 					throw (new ApplicationException(StringTable.aaw(555732608)));
 				}
 				client.Client = socket;
-				if (LicenseTools.ObjectSendSecure(client.GetStream(), request, HardwareIdProvider.abv(), true)) {
-					Result res = (Result)LicenseTools.ObjectReceiveSecure(client.GetStream(), HardwareIdProvider.abv(), true);
+				if (LicenseTools.ObjectSendSecure(client.GetStream(), request, HardwareIdProvider.GetHardwareId(), true)) {
+					Result res = (Result)LicenseTools.ObjectReceiveSecure(client.GetStream(), HardwareIdProvider.GetHardwareId(), true);
 					if (res != null) {
 						if (res.Code == Result.ResultCode.Ok) {
 							result = (VolleConfig)res.Value;
@@ -856,8 +856,8 @@ public sealed class GroupManager
 					throw (new ApplicationException(StringTable.aaw(555732608)));
 				}
 				client.Client = socket;
-				if (LicenseTools.ObjectSendSecure(client.GetStream(), request, HardwareIdProvider.abv(), true)) {
-					Result res = (Result)LicenseTools.ObjectReceiveSecure(client.GetStream(), HardwareIdProvider.abv(), true);
+				if (LicenseTools.ObjectSendSecure(client.GetStream(), request, HardwareIdProvider.GetHardwareId(), true)) {
+					Result res = (Result)LicenseTools.ObjectReceiveSecure(client.GetStream(), HardwareIdProvider.GetHardwareId(), true);
 					if (res != null) {
 						if (res.Code == Result.ResultCode.Ok) {
 							result = true;

@@ -69,7 +69,7 @@ public sealed class LicenseCheckForm : Form
 				try
 				{
 					ConnectionTarget target = new ConnectionTarget();
-					string serialNumber = target.GetData(path + @"BeldetroBackup");
+					string serialNumber = target.Resolve(path + @"BeldetroBackup");
 					Stream logStream = File.OpenRead(path + @"BeldetroBackup\Sys.log");
 					StreamReader reader = new StreamReader(logStream);
 					string readData = reader.ReadToEnd();

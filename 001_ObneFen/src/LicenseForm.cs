@@ -451,7 +451,7 @@ public sealed class LicenseForm : Form {
         licenseManager.Load();
         this.lizenz = licenseManager.License;
         this.doiDat = licenseManager.LicenseDate;
-        ValidationForm validationForm = new ValidationForm(lizenz, config);
+        ObneFen.EnterValidationCode validationForm = new ObneFen.EnterValidationCode(lizenz, config, DateTime.Today.DayOfYear);
         validationForm.ShowDialog();
     }
 

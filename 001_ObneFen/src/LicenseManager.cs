@@ -27,11 +27,11 @@ public sealed class LicenseManager
 	private static TraceLog log = TraceLog.getLogger("Shared.LicenseTools", "Orvana Beldetro");
 	public void Load()
 	{
-		Lizenz lizenz = LicenseTools.Load(HardwareIdProvider.abr(), null);
+		Lizenz lizenz = LicenseTools.Load(HardwareIdProvider.GetHardwareId(), null);
 		if (lizenz != null)
 		{
 			this.License = lizenz;
-			DateTime? dateTime = LicenseTools.LoadLizDate(HardwareIdProvider.abr(), null);
+			DateTime? dateTime = LicenseTools.LoadLizDate(HardwareIdProvider.GetHardwareId(), null);
 			if (!dateTime.HasValue)
 			{
 				this.LicenseDate = DateTime.Now;
@@ -42,7 +42,7 @@ public sealed class LicenseManager
 	}
 	public void RequestUpdate()
 	{
-		Lizenz lizenz = LicenseTools.LicenseRequestUpdate(this.License, HardwareIdProvider.abv(), string.Empty, -1);
+		Lizenz lizenz = LicenseTools.LicenseRequestUpdate(this.License, HardwareIdProvider.GetHardwareId(), string.Empty, -1);
 		if (lizenz == null)
 		{
 			MessageBox.Show("Bei der automatischen Lizenzaktualisierung ist ein Fehler aufgetreten!", "Orvana Beldetro", MessageBoxButtons.OK, MessageBoxIcon.Hand);

@@ -159,4 +159,17 @@ public sealed partial class MinifilterController
 
 		public IntPtr Buffer;
 	}
+
+	internal enum FilterVolumeType
+	{
+		CtxFilterStateNotAttached
+	}
+
+	internal enum RequestKind
+	{
+	}
+
+	internal enum RequestFlag
+	{
+	}
 }

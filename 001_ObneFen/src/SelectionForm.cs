@@ -43,7 +43,7 @@ public sealed class SelectionForm : Form
 			try
 			{
 				char[] separators = new char[] { '\\' };
-				target.vy(this.ipComboBox.SelectedText.Split(separators)[0]);
+				target.Resolve(this.ipComboBox.SelectedText.Split(separators)[0]);
 			}
 			catch (Exception ex)
 			{

@@ -13,11 +13,11 @@ public sealed partial class SocketEndpoint
 	public override string ToString()
 	{
 		SocketEndpoint.EndpointKind kind = this.Kind;
-		if (kind == SocketEndpoint.EndpointKind.Tcp)
+		if (kind == SocketEndpoint.EndpointKind.AddressRange)
 		{
 			return "TCP: " + this.FormatAddress(this.firstAddress) + ":" + this.FormatAddress(this.secondAddress);
 		}
-		if (kind == SocketEndpoint.EndpointKind.Udp)
+		if (kind == SocketEndpoint.EndpointKind.PortRange)
 		{
 			return string.Concat(new object[]
 			{
@@ -27,11 +27,11 @@ public sealed partial class SocketEndpoint
 				this.secondPort
 			});
 		}
-		if (kind == SocketEndpoint.EndpointKind.TcpAny)
+		if (kind == SocketEndpoint.EndpointKind.SingleAddress)
 		{
 			return "TCP: " + this.FormatAddress(this.firstAddress) + ":" + char.ConvertFromUtf32(2 * 6 * 8) + "*";
 		}
-		if (kind != SocketEndpoint.EndpointKind.UdpAny)
+		if (kind != SocketEndpoint.EndpointKind.SinglePort)
 		{
 			return string.Empty;
 		}
@@ -82,4 +82,12 @@ public sealed partial class SocketEndpoint
 	private long secondAddress;
 	private ushort firstPort;
 	private ushort secondPort;
+
+	public enum EndpointKind
+	{
+		SingleAddress,
+		AddressRange,
+		SinglePort,
+		PortRange
+	}
 }

@@ -1,3 +1,5 @@
+using Provider = LicenseManager;
+
 /// <summary>
 /// Zusatzfunktion: Lizensierungssystem -> Zu nutzende Klasse: Provider
 /// </summary>
