@@ -23,6 +23,11 @@ public sealed class AddressFilterForm : System.Windows.Forms.Form //a simple pop
 	private TabPage PortsTabpage;
 	public SocketEndpoint Filter;
 
+	public AddressFilterForm()
+	{
+		InitializeComponent();
+	}
+
 	protected override void Dispose(bool disposing)
 	{
 		if(disposing)

@@ -10,6 +10,10 @@ using System.Drawing;
 
 public sealed class NameInputForm : Form
 {
+	public NameInputForm()
+	{
+		InitializeComponent();
+	}
 	protected override void Dispose(bool disposing)
 	{
 		if (disposing)

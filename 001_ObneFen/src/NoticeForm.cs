@@ -19,6 +19,11 @@ public sealed class NoticeForm : Form
     private Button btnMail;
 
 
+    public NoticeForm()
+    {
+        InitializeComponent();
+    }
+
     protected override void Dispose(bool disposing)
     {
         if (disposing)

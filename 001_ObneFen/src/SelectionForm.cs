@@ -9,6 +9,10 @@ using System.Drawing;
 
 public sealed class SelectionForm : Form
 {
+	public SelectionForm()
+	{
+		InitializeComponent();
+	}
 	protected override void Dispose(bool disposing)
 	{
 		if (disposing)
