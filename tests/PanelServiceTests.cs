@@ -15,8 +15,8 @@ public class PanelServiceTests
 		BeldetroService.Service.Config = new VolleConfig();
 		BeldetroService.Service.Config.AddComputerToGroup(new Computer("aa") { hostname = "pc-anna", ip = "10.0.0.1" }, Group.IsolationGroupName);
 		TcpListener listener = new TcpListener(IPAddress.Loopback, LicenseTools.ClPort);
-		Task service = Task.Run(() => BeldetroService.Service.Serve(listener));
-		System.Threading.Thread.Sleep(500);
+		listener.Start();
+		Task.Run(() => BeldetroService.Service.Serve(listener));
 		GroupManager panel = new GroupManager();
 		try
 		{
