@@ -210,8 +210,8 @@ public class SocketEndpointTests
 	public void ToStringNamesEachKind()
 	{
 		SocketEndpoint e = new SocketEndpoint();
-		e.SetFirstAddress(0x0100007F);
-		e.SetSecondAddress(0x0200007F);
+		e.SetFirstAddress(0x7F000001);
+		e.SetSecondAddress(0x7F000002);
 		e.SetFirstPort(80);
 		e.SetSecondPort(90);
 		e.Kind = SocketEndpoint.EndpointKind.AddressRange;

@@ -66,6 +66,11 @@ public class PanelFormTests
 			Find<TextBox>(form, "txtIPTo").Text = "10.0.0.1";
 			Assert.Equal("First IP Address larger than second", form.statusLabel.Text);
 			Assert.False(Find<Button>(form, "btnOK").Enabled);
+			Find<TextBox>(form, "txtIPTo").Text = "10.0.0.20";
+			Find<Button>(form, "btnOK").PerformClick();
+			Assert.Equal("TCP: 10.0.0.9:10.0.0.20", form.Filter.ToString());
+
+			form.Show();
 
 			Find<TextBox>(form, "txtIPFrom").Text = "";
 			Find<TextBox>(form, "txtIPTo").Text = "";

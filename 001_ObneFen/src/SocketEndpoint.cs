@@ -8,7 +8,7 @@ public sealed partial class SocketEndpoint
 {
 	public string FormatAddress(long address)
 	{
-		return new IPAddress(address).ToString();
+		return new IPAddress((uint)IPAddress.HostToNetworkOrder((int)address)).ToString();
 	}
 	public override string ToString()
 	{
