@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading.Tasks;
@@ -39,6 +40,37 @@ public class PanelServiceTests
 		Assert.False(panel.Connect(string.Empty));
 		Assert.Same(lastGood, panel.ActiveConfig);
 		Assert.Equal("Buero", panel.FindComputer("aa").GroupName);
+	}
+
+	[Fact]
+	public void LicenceSentToTheServiceIsLoadedBackByTheLicenseManager()
+	{
+		string programFiles = Environment.GetEnvironmentVariable("ProgramFiles");
+		string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+		Directory.CreateDirectory(Path.Combine(folder, "MELRETOR", "Beldetro Lateo"));
+		Environment.SetEnvironmentVariable("ProgramFiles", folder);
+		TcpListener listener = new TcpListener(IPAddress.Loopback, LicenseTools.ClPort);
+		listener.Start();
+		Task.Run(() => BeldetroService.Service.Serve(listener));
+		try
+		{
+			DateTime date = new DateTime(2026, 12, 1);
+			Lizenz licence = new Lizenz { Customer = "Test AG", MaxUser = 5, ExpireDate = date.AddYears(1) };
+			Assert.True(LicenseTools.Send("localhost", licence, date, HardwareIdProvider.GetHardwareId()));
+			// The service serves one connection at a time: once a config comes back, both are written.
+			Assert.True(new GroupManager().Connect(string.Empty));
+
+			LicenseManager manager = new LicenseManager();
+			manager.Load();
+			Assert.Equal("Test AG", manager.License.Customer);
+			Assert.Equal(date, manager.LicenseDate);
+		}
+		finally
+		{
+			listener.Stop();
+			Environment.SetEnvironmentVariable("ProgramFiles", programFiles);
+			Directory.Delete(folder, true);
+		}
 	}
 }
 

@@ -1,6 +1,8 @@
 // Stand-in for the Beldetro service that the panel talks to on TCP port 9050, which is not part of
 // this source. It keeps one VolleConfig (a new one at start), hands it out on GetConfig and keeps
-// what SetConfig sends; it keeps the licence and licence date that LicenseTools.Send delivers.
+// what SetConfig sends. The licence and licence date that LicenseTools.Send delivers it writes with
+// LicenseTools.Save and SaveLizDate to MELRETOR\Beldetro Lateo below the folder that ProgramFiles
+// names (that folder must exist), where the panel's LicenseManager.Load reads them back.
 using System;
 using System.Net;
 using System.Net.Sockets;
@@ -11,8 +13,6 @@ namespace BeldetroService
 	public static class Service
 	{
 		public static VolleConfig Config = new VolleConfig();
-		public static Lizenz License;
-		public static DateTime LicenseDate;
 
 		static void Main()
 		{
@@ -58,10 +58,10 @@ namespace BeldetroService
 					LicenseTools.ObjectSendSecure(stream, new Result(Result.ResultCode.Ok), pw);
 					break;
 				case gevent.sendliz:
-					License = (Lizenz)ev.data;
+					LicenseTools.Save((Lizenz)ev.data, pw);
 					break;
 				case gevent.sendlizdate:
-					LicenseDate = (DateTime)ev.data;
+					LicenseTools.SaveLizDate((DateTime)ev.data, pw);
 					break;
 			}
 		}

@@ -23,6 +23,7 @@ namespace ObneFen
                 return;
             }
             VolleConfig config = groupManager.ActiveConfig;
+            LicenseManager licenseManager = new LicenseManager();
 
             if (string.IsNullOrEmpty(((AdvConfigV0)config.GetAdvConfig().getAdvObj()).getPw()))
             {
@@ -31,6 +32,9 @@ namespace ObneFen
                 activationForm.ShowDialog();
                 if (!activationForm.IsActivated())
                     return;
+                LicenseTools.Send("localhost", activationForm.GetLicense(), activationForm.GetLicenseDate(), HardwareIdProvider.GetHardwareId());
+                licenseManager.License = activationForm.GetLicense();
+                licenseManager.LicenseDate = activationForm.GetLicenseDate();
             }
             else
             {
@@ -39,9 +43,13 @@ namespace ObneFen
                 licenseForm.ShowDialog();
                 if (!licenseForm.passwordAccepted || licenseForm.IsExitRequested())
                     return;
+                licenseManager.License = licenseForm.GetLicense();
+                licenseManager.LicenseDate = licenseForm.GetLicenseFileTime();
             }
 
-            Application.Run(new LicenseForm2());
+            LicenseForm2 licenseForm2 = new LicenseForm2();
+            licenseForm2.SetLicenseData(licenseManager);
+            Application.Run(licenseForm2);
         }
     }
 }
