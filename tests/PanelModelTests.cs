@@ -45,9 +45,10 @@ public class GroupManagerTests
 		GroupManager gm = WithComputers();
 		Assert.Equal(Group.DefaultGroupName, gm.FindComputer("aa").GroupName);
 		ComputerEntry entry = gm.FindComputer("bb");
-		Assert.True(gm.AddOrUpdateComputer("bb", "10.0.0.9", "pc-neu", "Notiz", ""));
+		Assert.True(gm.AddOrUpdateComputer("bb", "10.0.0.9", "pc-neu", "Notiz", "Raum 2"));
 		Assert.Same(entry, gm.FindComputer("bb"));
 		Assert.Equal("10.0.0.9", entry.Computer.ip);
+		Assert.Equal("Raum 2", entry.Description);
 		Assert.Equal("Buero", entry.GroupName);
 		Assert.False(gm.AddOrUpdateComputer("cc", "", "pc", "", ""));
 	}

@@ -21,6 +21,10 @@ public class PanelServiceTests
 		GroupManager panel = new GroupManager();
 		try
 		{
+			// Before a config is fetched there is nothing to push, with or without edits.
+			Assert.False(panel.Synchronize(string.Empty));
+			panel.CreateGroup("Labor", string.Empty);
+			Assert.False(panel.Synchronize(string.Empty));
 			Assert.True(panel.Connect(string.Empty));
 			Assert.Equal(Group.IsolationGroupName, panel.FindComputer("aa").GroupName);
 

@@ -229,7 +229,9 @@ public sealed class ActivationForm : Form
             passwordHash = s;
             var groupManager = new GroupManager("Beldetro");
             groupManager.ActiveConfig = config;
-            groupManager.HasPendingChanges = true;
+            // The fetched config is pushed as it stands; a rebuild would take this new manager's
+            // empty built-in groups in place of the service's groups and computers.
+            groupManager.HasPendingChanges = false;
             ((AdvConfigV0) groupManager.ActiveConfig.GetAdvConfig().getAdvObj()).SetPass(passwordHash);
             if (!groupManager.Synchronize(string.Empty))
             {
@@ -245,6 +247,10 @@ public sealed class ActivationForm : Form
 
             activated = true;
             Close();
+        }
+        else
+        {
+            MessageBox.Show("Die Passwörter stimmen nicht überein!");
         }
     }
 

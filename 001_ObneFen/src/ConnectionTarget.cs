@@ -9,6 +9,7 @@ public sealed class ConnectionTarget
 
 	public string Resolve(string name)
 	{
+		deviceId = null;
 		targetName = name.ToUpper();
 		if (!targetName.Contains(StringTable.Get(555736511)))
 		{

@@ -260,7 +260,13 @@ internal static class EmbeddedAssemblyLoader
         stream.Position = 8L;
         stream = new DeflateStream(stream, CompressionMode.Decompress);
         a = new byte[num2];
-        stream.Read(a, 0, num2);
+        // A deflate read may return fewer bytes than asked for, so it is repeated until the
+        // whole output is in.
+        int read = 0, n;
+        while (read < num2 && (n = stream.Read(a, read, num2 - read)) > 0)
+        {
+            read += n;
+        }
         return a;
     }
 

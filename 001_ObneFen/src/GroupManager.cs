@@ -82,7 +82,9 @@ public sealed class GroupManager
 	}
     public bool Synchronize(string address)
     {
-		if (!IsConnected) {
+		// IsConnected is already set by the constructor; ActiveConfig stays null until Connect or
+		// the caller sets it, and both the push and BuildConfig need it.
+		if (!IsConnected || ActiveConfig == null) {
 			return false;
 		}
 
@@ -469,6 +471,7 @@ public sealed class GroupManager
 		} else {
 			d.IsManual = true;
 			d.Note = note;
+			d.Description = description;
 			d.Computer.ip = ip;
 			d.Computer.hostname = hostname;
 			f = true;

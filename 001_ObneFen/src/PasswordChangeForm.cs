@@ -101,7 +101,9 @@ public sealed class PasswordChangeForm : Form{
             this.passwordHash = retVal;
             GroupManager groupManager = new GroupManager("localhost");
             groupManager.ActiveConfig = this.config;
-            groupManager.HasPendingChanges = true;
+            // The fetched config is pushed as it stands; a rebuild would take this new manager's
+            // empty built-in groups in place of the service's groups and computers.
+            groupManager.HasPendingChanges = false;
             ((AdvConfigV0)groupManager.ActiveConfig.GetAdvConfig().getAdvObj()).SetPass(this.passwordHash);
             if (!groupManager.Synchronize(string.Empty))
             {
@@ -113,6 +115,10 @@ public sealed class PasswordChangeForm : Form{
                 }
             }
             this.Close();
+        }
+        else
+        {
+            MessageBox.Show("Die Passwörter stimmen nicht überein.");
         }
     }
 
