@@ -1,7 +1,9 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading.Tasks;
 using Shared;
 using Xunit;
 
@@ -22,8 +24,8 @@ public class DriverMessageTests
 		conf.EnableNetworkEncryption = true;
 		conf.AddIPException(new IPAddressException(0x0A000001));
 		conf.AddIPException(new IPRangeException(0x0A000002, 0x0A000009));
-		conf.AddIPException(new PortException(80));
-		conf.AddIPException(new PortRangeException(1000, 2000));
+		conf.AddIPException(new PortException(40000));
+		conf.AddIPException(new PortRangeException(1000, 50000));
 		BeldetroDrvNetConfig sent = new BeldetroDrvNetConfig(conf);
 		Assert.True(sent.IsValid());
 
@@ -33,9 +35,9 @@ public class DriverMessageTests
 		Assert.Equal(new[] { 0x0A000001 }, parsed.Config.ips);
 		Assert.Equal(new[] { 0x0A000002 }, parsed.Config.ipra);
 		Assert.Equal(new[] { 0x0A000009 }, parsed.Config.iprb);
-		Assert.Equal(new[] { 80 }, parsed.Config.ports);
+		Assert.Equal(new[] { 40000 }, parsed.Config.ports);
 		Assert.Equal(new[] { 1000 }, parsed.Config.pra);
-		Assert.Equal(new[] { 2000 }, parsed.Config.prb);
+		Assert.Equal(new[] { 50000 }, parsed.Config.prb);
 	}
 
 	[Theory]
@@ -84,7 +86,10 @@ public class DriverMessageTests
 		byte[] nonce = { 1, 2, 3, 4, 5, 6, 7, 8 };
 		BeldetroDrvCryptMsg sent = new BeldetroDrvCryptMsg(Keys(), MsgType.DoIt, new BeldetroDrvAction(BeldetroDrvAction.Action.Stop), nonce);
 		Assert.True(sent.IsValid());
-		BeldetroDrvCryptMsg parsed = new BeldetroDrvCryptMsg(Keys(), (byte[])sent.GetBytes().Clone());
+		// As read into a receive buffer longer than the message.
+		byte[] received = new byte[4096];
+		sent.GetBytes().CopyTo(received, 0);
+		BeldetroDrvCryptMsg parsed = new BeldetroDrvCryptMsg(Keys(), received);
 		Assert.True(parsed.IsValid());
 		Assert.Equal(MsgType.DoIt, parsed.MType);
 		Assert.Equal(nonce, parsed.Nonce);
@@ -131,12 +136,16 @@ public class MessageServerTests
 	[Fact]
 	public void TcpServerAnswersDoItThroughCallbackAndOtherRequestsNotSupported()
 	{
-		string address = "TCP:127.0.0.1:" + FreePort();
+		int port = FreePort();
+		string address = "TCP:127.0.0.1:" + port;
 		BeldetroMessageServer server = new BeldetroMessageServer(DriverMessageTests.Keys(), address);
 		Assert.True(server.RegisterCallback(MsgType.DoIt, Reply));
 		Assert.True(server.Start());
 		try
 		{
+			// It listens on the address it was given alone.
+			Assert.Throws<SocketException>(() => new TcpClient("127.0.0.2", port));
+
 			BeldetroDrvResult done = (BeldetroDrvResult)BeldetroDrvReq.DriverRequestMsg(address, DriverMessageTests.Keys(),
 				new BeldetroDrvAction(BeldetroDrvAction.Action.Reload), MsgType.DoIt);
 			Assert.Equal(BeldetroDrvResult.ResultCode.OK, done.result);
@@ -147,6 +156,20 @@ public class MessageServerTests
 			Assert.Equal(BeldetroDrvResult.ResultCode.NotSupported, refused.result);
 		}
 		finally { server.Stop(); }
+	}
+
+	[Fact]
+	public void TcpServerOnATakenPortWaitsBetweenTries()
+	{
+		TcpListener taken = new TcpListener(IPAddress.Loopback, 0);
+		taken.Start();
+		BeldetroMessageServer server = new BeldetroMessageServer(DriverMessageTests.Keys(), "TCP:127.0.0.1:" + ((IPEndPoint)taken.LocalEndpoint).Port);
+		TimeSpan before = Process.GetCurrentProcess().TotalProcessorTime;
+		Assert.True(server.Start());
+		TimeSpan used = Process.GetCurrentProcess().TotalProcessorTime - before;
+		server.Stop();
+		taken.Stop();
+		Assert.True(used < TimeSpan.FromSeconds(1), used.ToString());
 	}
 
 	[Fact]
@@ -169,6 +192,8 @@ public class MessageServerTests
 			Assert.Equal(8, BeldetroDrvReq.DriverRequestNonce(address, DriverMessageTests.Keys()).Length);
 		}
 		finally { server.Stop(); }
+		// With no server there, the request gives up instead of waiting for one.
+		Assert.True(Task.Run(() => BeldetroDrvReq.DriverRequestNonce(address, DriverMessageTests.Keys())).Wait(10000));
 	}
 
 	[Fact]

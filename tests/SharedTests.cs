@@ -24,6 +24,16 @@ public class ConfigModelTests
 	}
 
 	[Fact]
+	public void CloneKeepsGroupsAndAdvancedSettings()
+	{
+		VolleConfig config = new VolleConfig();
+		((AdvConfigV0)config.GetAdvConfig().getAdvObj()).SetPass("hash");
+		VolleConfig clone = config.Clone();
+		Assert.Equal("hash", ((AdvConfigV0)clone.GetAdvConfig().getAdvObj()).getPw());
+		Assert.Equal(Groupconfig.massstorage.locked, clone.Groups.Find(Group.IsolationGroupName).conf.USBMode);
+	}
+
+	[Fact]
 	public void ComputerIsAddedFoundMovedAndRemovedByMac()
 	{
 		VolleConfig config = new VolleConfig();
@@ -94,6 +104,8 @@ public class GroupSettingsTests
 		Assert.Single(g.conf.IPExceptionList);
 		Assert.Equal(Groupconfig.massstorage.open, g.conf.USBMode);
 		Assert.Equal("", g.Computers.Find("aa").hostname);
+		// A copy is equal to the original, so a hash set takes it for the same group.
+		Assert.Contains(copy, new System.Collections.Generic.HashSet<Group> { g });
 	}
 
 	[Fact]

@@ -343,7 +343,7 @@ namespace Shared
                 Array.Clear(data, data_offset + off_sig, SigLen);
 
                 byte[] signature = buildSignature(kf,
-                         data, data_offset, data.Length - data_offset);
+                         data, data_offset, PldLen);
                 int tmpSigLen = signature.Length;
 
                 if (!ByteArrayCompare(sig, signature))
@@ -472,7 +472,7 @@ namespace Shared
             System.Security.Cryptography.CryptoStream cs = new System.Security.Cryptography.CryptoStream(
             ms, alg.CreateDecryptor(),
             System.Security.Cryptography.CryptoStreamMode.Write);
-            cs.Write(buffer, offset, buffer.Length - offset);
+            cs.Write(buffer, offset, len);
             cs.Close();
 
             return ms.ToArray();
@@ -705,15 +705,15 @@ namespace Shared
                 for (int i = 0; i < lenPort; i++)
                 {
                     Config.AddIPException(new PortException(
-                                            BitConverter.ToInt16(data, offset)));
+                                            BitConverter.ToUInt16(data, offset)));
                     offset += 2;
                 }
             if (lenPortRange > 0)
                 for (int i = 0; i < lenPortRange; i++)
                 {
-                    rl = (int)BitConverter.ToInt16(data, offset);
+                    rl = (int)BitConverter.ToUInt16(data, offset);
                     offset += 2;
-                    rh = (int)BitConverter.ToInt16(data, offset);
+                    rh = (int)BitConverter.ToUInt16(data, offset);
                     offset += 2;
                     Config.AddIPException(new PortRangeException(rl, rh));
                 }

@@ -212,8 +212,10 @@ namespace Shared
 			UInt32 ioCode = 0x9C412408;
 			int buffSize = msgBytes.Length;
 			// Requests larger than 4096 bytes are refused before any native memory is allocated.
-			if (buffSize > Marshal.SizeOf(typeof(IoctlBuffer)))
+			if (buffSize > Marshal.SizeOf(typeof(IoctlBuffer))) {
+				CloseHandle(hDevice);
 				return ObjectIn;
+			}
 
 			// The buffer serves both input and output, so it is given at least 200 bytes of room
 			// for the reply even when the request is shorter; for example, a 40-byte request gets
@@ -253,7 +255,7 @@ namespace Shared
 			byte[] ObjectIn = new byte[0];
 			TraceLog log = TraceLog.getLogger("BeldetroDrvReq.cs", "Beldetro Lateo");
 			// establish connection to the filter communication port named after the driver
-			IntPtr pHandle = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(IntPtr)));
+			IntPtr pHandle = IntPtr.Zero;
 			// The port name is the driver name with a leading backslash; for example, "BeldetroFS"
 			// becomes "\BeldetroFS". A negative HRESULT means the connect failed.
 			int ioctlIn = FilterConnectCommunicationPort(@"\" + drivername, 0, IntPtr.Zero, 0, IntPtr.Zero, ref pHandle);	
@@ -262,16 +264,20 @@ namespace Shared
 				return ObjectIn;
 			
 			int buffSize = msgBytes.Length;
-			if (buffSize > Marshal.SizeOf(typeof(IoctlBuffer)))
+			if (buffSize > Marshal.SizeOf(typeof(IoctlBuffer))) {
+				CloseHandle(pHandle);
 				return ObjectIn;
+			}
 			// The same 200-byte minimum and shared in/out buffer are used here as in the device
 			// control path.
 			if (buffSize<200)
 				buffSize = 200;
 
 			IntPtr pMsgBytes = Marshal.AllocHGlobal(buffSize); 
-			if (pMsgBytes == IntPtr.Zero )
+			if (pMsgBytes == IntPtr.Zero ) {
+				CloseHandle(pHandle);
 				return ObjectIn;
+			}
 			
 			try {
 			Marshal.Copy(msgBytes, 0, pMsgBytes, msgBytes.Length);
@@ -339,8 +345,9 @@ namespace Shared
 			try {
 				System.IO.Pipes.NamedPipeClientStream nns = new System.IO.Pipes.NamedPipeClientStream(".", elems[1], System.IO.Pipes.PipeDirection.InOut);
 				Console.Write("DriverPipeSendObj(): Attempting to connect to pipe...");
-				// Connect() without a timeout blocks until a server pipe of that name exists.
-				nns.Connect();
+				// Waits at most two seconds for a server pipe of that name; a timeout ends in the
+				// catch below with an empty reply.
+				nns.Connect(2000);
 				nns.Write(msgBytes, 0, msgBytes.Length);
 				ioctlIn = nns.Read(recvBytes, 0, recvBytes.Length);
 				

@@ -118,8 +118,10 @@ namespace Shared
 				try {
 					// A maximum of one server instance means only one client is served at a time
 					// on this pipe name.
-					NamedPipeServerStream nns = new NamedPipeServerStream(pipename, PipeDirection.InOut, 
-					  1, PipeTransmissionMode.Byte);
+					// The using block closes the pipe even when the client has broken it and the
+					// flush below throws, so the next instance can be created.
+					using (NamedPipeServerStream nns = new NamedPipeServerStream(pipename, PipeDirection.InOut, 
+					  1, PipeTransmissionMode.Byte)) {
 					// block for connection
 					nns.WaitForConnection();
 					connected = true;
@@ -162,6 +164,7 @@ namespace Shared
 						}
 					}
 					nns.Close();
+					}
 				}
 				catch (Exception)
 				{
@@ -184,7 +187,7 @@ namespace Shared
 			while (keepServing) {
 				try {
 				System.Net.Sockets.TcpListener socket = new System.Net.Sockets.TcpListener(
-					IPAddress.Any, port);
+					IPAddress.Parse(ip), port);
 				socket.Start();
 
 				while (keepServing) {
@@ -240,6 +243,13 @@ namespace Shared
 						connected = false;
 					}
 				}
+				}
+				catch (SocketException e)
+				{
+					// The listener could not be created or started, for example because the port
+					// is taken: the error is logged and the next try comes after a pause.
+					log.Save(LogInit.getLogDateFilename(TraceLogType.Errors), e.ToString(), TraceLogType.Errors);
+					Thread.Sleep(2000);
 				}
 				catch (Exception)
 				{

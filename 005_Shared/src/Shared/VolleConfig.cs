@@ -36,11 +36,11 @@ namespace Shared
 		}
 
 		/// <summary>
-		/// Copies groups only; advcfg is left null here, so a clone has no AdvConfig until
-		/// SetAdvConfig is called.
+		/// Copies the groups and shares the AdvConfig, as BuildConfig in the panel does.
 		/// </summary>
 		public VolleConfig(VolleConfig volleConfig)
 		{
+			advcfg = volleConfig.advcfg;
 			foreach (Group g in volleConfig.Groups)
 				Groups.Add((Group)g.Clone());
 		}

@@ -91,12 +91,11 @@ namespace Shared
 		}
 
 		/// <summary>
-		/// Mixes in list and settings hashes while Equals looks only at the name, so equal groups
-		/// can hash differently.
+		/// Hashes the name alone, as Equals compares only the name.
 		/// </summary>
 		public override int GetHashCode()
 		{
-			return this.groupname.GetHashCode() ^ this.Computers.GetHashCode() ^ this.conf.GetHashCode();
+			return this.groupname.GetHashCode();
 		}
 
 		public string getKey()
