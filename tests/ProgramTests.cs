@@ -52,7 +52,7 @@ public class ConsoleProgramTests
 		string install = Path.Combine(programFiles, "MELRETOR", "Beldetro Lateo");
 		string calls = Path.Combine(programFiles, "calls.txt");
 		Directory.CreateDirectory(install);
-		File.WriteAllText(Path.Combine(install, "certEx.exe"), "#!/bin/sh\necho \"$@\" >> \"" + calls + "\"\n");
+		File.WriteAllText(Path.Combine(install, "certEx.exe"), "#!/bin/sh\nprintf '%s\\n' \"$1\" >> \"" + calls + "\"\n");
 		Process.Start("chmod", "+x \"" + Path.Combine(install, "certEx.exe") + "\"").WaitForExit();
 
 		Assert.Equal(0, RunUnderMono("installcertus.exe", "ProgramFiles", programFiles));

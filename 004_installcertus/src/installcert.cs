@@ -163,7 +163,7 @@ namespace installcertus
                     psLauncher.FileName = strPath + "certEx.exe";
                     // Same launch as certex1, but for netsf_m.inf. The exit code is ignored, and
                     // the inner catches swallow start failures.
-                    psLauncher.Arguments = strPath + "netsf_m.inf";
+                    psLauncher.Arguments = "\"" + strPath + "netsf_m.inf\"";
 
                     try
                     {
@@ -203,7 +203,8 @@ namespace installcertus
                     // directly. Each call waits for it to exit.
                     psLauncher.UseShellExecute = true;
                     psLauncher.FileName = strPath + "certEx.exe";
-                    psLauncher.Arguments = strPath + "netsf.inf";
+                    // Quoted, as the install folder's path holds spaces.
+                    psLauncher.Arguments = "\"" + strPath + "netsf.inf\"";
 
                     try
                     {
