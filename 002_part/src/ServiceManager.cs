@@ -74,7 +74,7 @@ public sealed class ServiceManager
             IntPtr sc_handle = ServiceManager.OpenSCManager(null, null, SC_MANAGER_CREATE_SERVICE);
             // A zero handle means the service control manager could not be opened with create
             // rights, so there is nothing to close.
-            if (sc_handle.ToInt32() != 0)
+            if (sc_handle != IntPtr.Zero)
             {
                 int SERVICE_START_TYPE;
                 // The install flag picks the start type. True means automatic start at boot, and
@@ -92,7 +92,7 @@ public sealed class ServiceManager
                 IntPtr sv_handle = ServiceManager.CreateService(sc_handle, ActualServicesName, serviceName, SERVICE_ALL_ACCESS, SERVICE_WIN32_OWN_PROCESS, SERVICE_START_TYPE, SERVICE_ERROR_NORMAL, BinPath, null, 0, null, null, null);
                 // If creation fails, for example because the name already exists, only the manager
                 // handle is open and needs closing.
-                if (sv_handle.ToInt32() == 0)
+                if (sv_handle == IntPtr.Zero)
                 {
                     ServiceManager.CloseServiceHandle(sc_handle);
                     return false;
@@ -138,10 +138,10 @@ public sealed class ServiceManager
     {
 
         IntPtr sc_manager = ServiceManager.OpenSCManager(null, null, 0x40000000);
-        if (sc_manager.ToInt32() != 0)
+        if (sc_manager != IntPtr.Zero)
         {
             IntPtr sv_handle = ServiceManager.OpenService(sc_manager, ServicesName, 0x10000);
-            if (sv_handle.ToInt32() != 0)
+            if (sv_handle != IntPtr.Zero)
             {
                 int i = ServiceManager.DeleteService(sv_handle);
                 // DeleteService returns nonzero on success. Windows only marks the service for
