@@ -1,806 +1,365 @@
 using System;
-using System.Linq;
-using System.Text;
-
+using System.Runtime.InteropServices;
+using System.IO.Pipes;
 
 
 namespace Shared
 {
-    public class BeldetroDrvFsConfig : BeldetroDrvMessage
-    {
-        private const int PldSize = 0;
-
-        public byte BlockingMode;
-        public UInt16 PldLen;
-        public Groupconfig Config;
-
-        private TraceLog log;
-
-        // create FSconfig request message
-        public BeldetroDrvFsConfig(Groupconfig conf, int opcode = 0)
-        {
-            int offs = 0;
-            // Every message type uses the same logger name and category.
-            log = TraceLog.getLogger("BeldetroDrvReq.cs", "Beldetro Lateo");
-            valid = false;
-            version = 17;
-            reserve = 0;
-            typeId = DataTypeID.FsConfig;
-
-            if (conf == null)
-            {
-                throw new ApplicationException("NULL <Config>!");
-            }
-
-            // An unlisted USBMode leaves BlockingMode at 0, so it is sent the same way as open.
-            switch (conf.USBMode)
-            {
-                case Groupconfig.massstorage.open:
-                    BlockingMode = 0;
-                    break;
-                case Groupconfig.massstorage.locked:
-                    BlockingMode = 1;
-                    break;
-                case Groupconfig.massstorage.crypted:
-                    BlockingMode = 2;
-                    break;
-                default:
-                    break;
-            }
-
-            // Header (version, reserve, 2-byte type, 2-byte length) plus 1-byte BlockingMode and
-            // 2-byte PldLen gives 6 + 3 = 9 bytes. The builder and the parser both compare the
-            // final offset against this value.
-            len = getComputedLength();
-            Config = conf;
-
-            /* fill serial */
-            serialBytes = new Byte[len];
-            serialBytes[offs++] = version;
-            serialBytes[offs++] = reserve;
-
-            byte[] typestr = BitConverter.GetBytes((UInt16)typeId);
-            Array.Copy(typestr, 0, serialBytes, offs, typestr.Length);
-            offs += typestr.Length;
-
-            byte[] lenstr = BitConverter.GetBytes(len);
-            Array.Copy(lenstr, 0, serialBytes, offs, lenstr.Length);
-            offs += lenstr.Length;
-
-            serialBytes[offs++] = BlockingMode;
-
-            // PldLen is never assigned in this constructor, so it is always sent as 0.
-            byte[] pldstr = BitConverter.GetBytes(PldLen);
-            Array.Copy(pldstr, 0, serialBytes, offs, pldstr.Length);
-            offs += pldstr.Length;
-
-            if (offs != len)
-            {
-                return;
-            }
-            valid = true;
-
-        }
-
-        private UInt16 getComputedLength()
-        {
-            return 9;
-        }
-
-
-        public BeldetroDrvFsConfig(byte[] data)
-        {
-            int offs = 0;
-            valid = false;
-            log = TraceLog.getLogger("BeldetroDrvReq.cs", "Beldetro Lateo");
-            if (data.Length < getComputedLength())
-            {
-                return;
-            }
-
-            version = data[offs++];
-            reserve = data[offs++];
-            // The type and length fields are read signed and cast. Lengths above 32767 wrap
-            // through the negative range back to their unsigned value, so the comparison with
-            // data.Length still works.
-            typeId = (DataTypeID)BitConverter.ToInt16(data, offs);
-            offs += 2;
-
-            len = (UInt16)BitConverter.ToInt16(data, offs);
-            offs += 2;
-
-            if (version != 17
-                || reserve != 0
-                || typeId != DataTypeID.FsConfig
-                || len > data.Length)
-            {
-                return;
-            }
-
-            BlockingMode = data[offs++];
-            PldLen = (UInt16)BitConverter.ToInt16(data, offs);
-            offs += 2;
-
-            Config = new Groupconfig();
-
-            // An unknown mode byte leaves Config.USBMode at its default, while the message can
-            // still be valid.
-            switch (BlockingMode)
-            {
-                case 0:
-                    Config.USBMode = Groupconfig.massstorage.open;
-                    break;
-                case 1:
-                    Config.USBMode = Groupconfig.massstorage.locked;
-                    break;
-                case 2:
-                    Config.USBMode = Groupconfig.massstorage.crypted;
-                    break;
-                default:
-                    break;
-            }
-
-            // The message is accepted only if the header length equals exactly the 9 bytes
-            // consumed, so any trailing payload makes it invalid.
-            if (offs != len)
-            {
-                return;
-            }
-
-            serialBytes = new Byte[offs];
-
-            Array.Copy(data, serialBytes, offs);
-            valid = true;
-        }
-
-        public override bool IsValid()
-        {
-            // IsValid also requires serialBytes, which stays null when parsing stopped early. The
-            // valid flag is checked last, so a null serialBytes makes this throw rather than
-            // return false.
-            return (len >= 8)
-                && (serialBytes.Length >= getComputedLength())
-                && (version == 17)
-                && (typeId == DataTypeID.FsConfig)
-                && (valid);
-        }
-        public override string ToString()
-        {
-            if (!IsValid())
-            {
-                return "Config-Invalid ";
-            }
-            return "config< TODO > ";
-        }
-    }
-    // end FsConfig
-
-    public class BeldetroDrvLiz : BeldetroDrvMessage
-    {
-        public byte Active;
-        public Int32 Code;
-        public Int32 MaxUser;
-        public Int32 ExpireDate;
-
-        public Lizenz Lizenz;
-
-        private TraceLog log;
-
-        // create License-request message from Lizenz
-        public BeldetroDrvLiz(Lizenz liz, int opcode = 0)
-        {
-            int offs = 0;
-            log = TraceLog.getLogger("BeldetroDrvReq.cs", "Beldetro Lateo");
-            valid = false;
-            version = 17;
-            reserve = 0;
-            typeId = DataTypeID.License;
-            // Layout: 2-byte header, 2-byte type, 2-byte length, 1-byte Active, then three 4-byte
-            // fields, giving 7 + 12 = 19 bytes.
-            len = 19;
-
-            Lizenz = liz;
-            Active = (byte)(liz.Aktiv ? 1 : 0);
-
-            // convert after truncating the code to 32 bit ignoring the upper byte,
-            // because the checksum is certainly not important for the driver
-            // get the lower 10 digits of decoded/unpacked code if valid
-            // substring including to last digit ie. (10), not (9) 
-            try
-            {
-                if (liz.code.Length > 10)
-                {
-                    // Only the last 10 characters are converted, and the result is masked to its
-                    // low 32 bits before the cast. For example, 9999999999 & 0xFFFFFFFF =
-                    // 1410065407. A code that does not parse throws and is caught below, which
-                    // leaves Code at 0.
-                    Code = unchecked((Int32)(Convert.ToInt64(liz.code.Substring(liz.code.Length - 10)) & 0xFFFFFFFF));
-                }
-                else
-                {
-                    Code = unchecked((Int32)(Convert.ToInt64(liz.code) & 0xFFFFFFFF));
-                }
-                          
-            }
-            catch (Exception)
-            {
-            }
-
-            // send the expiry year in steps of 64 to the driver
-            try 
-            {
-                // Integer division, for example year 2030 / 64 = 31. On receipt the year is
-                // rebuilt as 31 * 64 = 1984, so the exact year does not survive the round trip.
-                ExpireDate = Convert.ToInt32(liz.ExpireDate.Year / 64);
-            }
-            catch (Exception)
-            {
-            }
-
-            try
-            {
-                // A conversion failure is swallowed, which leaves MaxUser at 0 while the message
-                // is still built and marked valid.
-                MaxUser = Convert.ToInt32(liz.MaxUser);
-            }
-            catch (Exception)
-            {
-            }
-
-            /* fill serial */
-            serialBytes = new Byte[len];
-            serialBytes[offs++] = version;
-            serialBytes[offs++] = reserve;
-
-            byte[] typestr = BitConverter.GetBytes((UInt16)typeId);
-            Array.Copy(typestr, 0, serialBytes, offs, typestr.Length);
-            offs += typestr.Length;
-
-            byte[] lenstr = BitConverter.GetBytes(len);
-            Array.Copy(lenstr, 0, serialBytes, offs, lenstr.Length);
-            offs += lenstr.Length;
-
-            serialBytes[offs++] = Active;
-
-            byte[] codestr = BitConverter.GetBytes(Code);
-            Array.Copy(codestr, 0, serialBytes, offs, codestr.Length);
-            offs += codestr.Length;
-
-            byte[] maxestr = BitConverter.GetBytes(MaxUser);
-            Array.Copy(maxestr, 0, serialBytes, offs, maxestr.Length);
-            offs += maxestr.Length;
-
-            byte[] expdtstr = BitConverter.GetBytes(ExpireDate);
-            Array.Copy(expdtstr, 0, serialBytes, offs, expdtstr.Length);
-            offs += expdtstr.Length;
-
-            if (offs != len)
-            {
-                return;
-            }
-            valid = true;
-        }
-
-        // create License-request-message from byte-array
-        public BeldetroDrvLiz(byte[] data)
-        {
-            int offs = 0;
-            log = TraceLog.getLogger("BeldetroDrvReq.cs", "Beldetro Lateo");
-            valid = false;
-            // This check alone ensures the fixed 19-byte payload can be read, because the header
-            // len is checked only against data.Length and never against 19.
-            if (data.Length < 19)
-            {
-                return;
-            }
-
-            version = data[offs++];
-            reserve = data[offs++];
-            typeId = (DataTypeID)BitConverter.ToInt16(data, offs);
-            offs += 2;
-
-            len = (UInt16)BitConverter.ToInt16(data, offs);
-            offs += 2;
-
-            if (version != 17
-                || reserve != 0
-                || typeId != DataTypeID.License
-                || len > data.Length)
-            {
-                return;
-            }
-
-            Active = (byte)data[offs++];
-            Code = BitConverter.ToInt32(data, offs);
-            offs += 4;
-
-            MaxUser = BitConverter.ToInt32(data, offs);
-            offs += 4;
-
-            ExpireDate = BitConverter.ToInt32(data, offs);
-            offs += 4;
-
-            Lizenz = new Lizenz();
-            Lizenz.Aktiv = ((Active == 1 ? true : false));
-            // Code is signed, so a masked value above Int32.MaxValue comes back here as a negative
-            // string.
-            Lizenz.code = Code.ToString();
-            Lizenz.MaxUser = MaxUser;
-            // Rebuilds only a multiple-of-64 year and fixes the date to 31 December. An ExpireDate
-            // of 0 or above 156 makes the DateTime constructor throw, and that exception is not
-            // caught here.
-            Lizenz.ExpireDate = new DateTime(ExpireDate * 64, 12, 31);
-            Lizenz.info = "Received/Truncated by driver";
-
-            serialBytes = new Byte[offs];
-
-            Array.Copy(data, serialBytes, offs);
-            valid = true;
-        }
-
-        public override bool IsValid()
-        {
-            return (len >= 8)
-                && (serialBytes.Length >= 19)
-                && (version == 17)
-                && (typeId == DataTypeID.License)
-                && valid;
-        }
-        public override string ToString()
-        {
-            if (!valid)
-            {
-                return "License-Invalid ";
-            }
-            return "License<A:" + Active + ", C:" + Code + ", M:" + MaxUser +  ", E:" + ExpireDate + "> ";
-        }
-    }
-    // end License
-
-    public class BeldetroDrvAction : BeldetroDrvMessage
-    {
-        public enum Action
-        {
-            Start = 10,
-            Stop = 11,
-            Reload = 12,
-            Unload = 13,
-            StopService = 14,
-            Ignore = 15,
-
-            DebugOff = 100,
-            DebugIncrease = 101,
-            DebugShowStatus = 102,
-        }
-        public Action action;
-
-        private TraceLog log;
-
-        public BeldetroDrvAction(Action a)
-        {
-            int offs = 0;
-            log = TraceLog.getLogger("BeldetroDrvReq.cs", "Beldetro Lateo");
-            valid = false;
-            version = 17;
-            reserve = 0;
-            typeId = DataTypeID.Action;
-            len = 8;
-
-            action = a;
-
-            /* fill serial */
-            serialBytes = new Byte[len];
-            serialBytes[offs++] = version;
-            serialBytes[offs++] = reserve;
-
-            byte[] typestr = BitConverter.GetBytes((UInt16)typeId);
-            Array.Copy(typestr, 0, serialBytes, offs, typestr.Length);
-            offs += typestr.Length;
-
-            byte[] lenstr = BitConverter.GetBytes(len);
-            Array.Copy(lenstr, 0, serialBytes, offs, lenstr.Length);
-            offs += lenstr.Length;
-
-            byte[] actnstr = BitConverter.GetBytes((UInt16)action);
-            Array.Copy(actnstr, 0, serialBytes, offs, actnstr.Length);
-            offs += actnstr.Length;
-
-            if (offs != len)
-            {
-                return;
-            }
-            valid = true;
-        }
-
-        public BeldetroDrvAction(byte[] data)
-        {
-            int offs = 0;
-            log = TraceLog.getLogger("BeldetroDrvReq.cs", "Beldetro Lateo");
-            valid = false;
-            if (data.Length < 8)
-            {
-                return;
-            }
-
-            version = data[offs++];
-            reserve = data[offs++];
-            typeId = (DataTypeID)BitConverter.ToInt16(data, offs);
-            offs += 2;
-
-            len = (UInt16)BitConverter.ToInt16(data, offs);
-            offs += 2;
-
-            if (version != 17
-                || reserve != 0
-                || typeId != DataTypeID.Action
-                || len > data.Length)
-            {
-                return;
-            }
-
-            // The action code is read as a signed 16-bit value. Debug actions are not in the list
-            // below, so a received Debug action is rejected even though it can be built and sent.
-            action = (Action)BitConverter.ToInt16(data, offs);
-            offs += 2;
-            if (action != Action.Ignore
-                && action != Action.Reload
-                && action != Action.Start
-                && action != Action.Stop
-                && action != Action.Unload
-                && action != Action.StopService)
-            {
-                return;
-            }
-            serialBytes = new Byte[offs];
-
-            Array.Copy(data, serialBytes, offs);
-            valid = true;
-        }
-
-        public override bool IsValid()
-        {
-            return (len >= 8)
-                && (serialBytes.Length >= 8)
-                && (version == 17)
-                && (typeId == DataTypeID.Action)
-                && (valid);
-        }
-        public override string ToString()
-        {
-            if (!valid)
-            {
-                return "Action-Invalid ";
-            }
-            return "Action<" + action.ToString() + "> ";
-        }
-    }
-    // end Action
-
-    public class BeldetroDrvNonce : BeldetroDrvMessage
-    {
-        public UInt16 nonceLen;
-        public byte[] nonceData;
-
-        private TraceLog log;
-
-        public BeldetroDrvNonce(byte[] nonce, int opcode)
-        {
-            int offs = 0;
-            log = TraceLog.getLogger("BeldetroDrvReq.cs", "Beldetro Lateo");
-            valid = false;
-            // A null or empty nonce gives an 8-byte message with a zero length field and an empty
-            // nonceData.
-            if (nonce == null || nonce.Length <= 0)
-            {
-                nonceLen = 0;
-            }
-            else
-            {
-                nonceLen = (UInt16)nonce.Length;
-            }
-            version = 17;
-            reserve = 0;
-            typeId = DataTypeID.Nonce;
-            // More than 65527 nonce bytes overflow this UInt16 sum. The serial array then comes
-            // out shorter than the copy below, which throws.
-            len = (UInt16)(8 + nonceLen);
-            nonceData = new Byte[nonceLen];
-            if (nonceLen > 0)
-            {
-                Array.Copy(nonce, nonceData, nonce.Length);
-            }
-
-            /* fill serial */
-            serialBytes = new Byte[len];
-            serialBytes[offs++] = version;
-            serialBytes[offs++] = reserve;
-
-            byte[] typestr = BitConverter.GetBytes((UInt16)typeId);
-            Array.Copy(typestr, 0, serialBytes, offs, typestr.Length);
-            offs += typestr.Length;
-
-            byte[] lenstr = BitConverter.GetBytes(len);
-            Array.Copy(lenstr, 0, serialBytes, offs, lenstr.Length);
-            offs += lenstr.Length;
-
-            byte[] noncestr = BitConverter.GetBytes(nonceLen);
-            Array.Copy(noncestr, 0, serialBytes, offs, noncestr.Length);
-            offs += noncestr.Length;
-            if (nonceLen > 0)
-            {
-                Array.Copy(nonceData, 0, serialBytes, offs, nonceLen);
-                offs += nonceLen;
-            }
-            if (offs != len)
-            {
-                return;
-            }
-            valid = true;
-        }
-
-        public BeldetroDrvNonce(byte[] data)
-        {
-            int offs = 0;
-            log = TraceLog.getLogger("BeldetroDrvReq.cs", "Beldetro Lateo");
-            valid = false;
-            nonceLen = 0;
-            if (data.Length < 8)
-            {
-                return;
-            }
-
-            version = data[offs++];
-            reserve = data[offs++];
-            typeId = (DataTypeID)BitConverter.ToInt16(data, offs);
-            offs += 2;
-
-            len = (UInt16)BitConverter.ToInt16(data, offs);
-            offs += 2;
-
-            if (version != 17
-                || reserve != 0
-                || typeId != DataTypeID.Nonce
-                || len > data.Length)
-            {
-                return;
-            }
-
-            nonceLen = (UInt16)BitConverter.ToInt16(data, offs);
-            offs += 2;
-            // The bound uses the fixed 8-byte prefix, so a nonce that runs past the header length
-            // but still fits in data is accepted. The cast to UInt16 keeps nonceLen non-negative.
-            if (8 + nonceLen > data.Length)
-            {
-                return;
-            }
-
-            nonceData = new Byte[nonceLen];
-            Array.Copy(data, offs, nonceData, 0 , nonceLen);
-            offs += nonceLen;
-
-            serialBytes = new Byte[offs];
-
-            Array.Copy(data, serialBytes, offs);
-            valid = true;
-        }
-
-        public override bool IsValid()
-        {
-            return (len >= 8)
-                && (serialBytes.Length >= 8)
-                && (version == 17)
-                && (typeId == DataTypeID.Nonce)
-                && valid;
-        }
-        public override string ToString()
-        {
-            if (!valid)
-            {
-                return "Nonce-Invalid ";
-            }
-            if (nonceLen <= 0)
-            {
-                return "Nonce<> ";
-            }
-            return "Nonce<" + BitConverter.ToString(nonceData) + "> ";
-        }
-    }
-    // end Nonce
-
-    public class BeldetroDrvResult : BeldetroDrvMessage
-    {
-        public enum ResultCode
-        {
-            Invalid = 0,
-            OK = 1,
-            FAIL = 2,
-            NotSupported = 3,
-            InvalidData = 4,
-            GenericError = 5,
-        };
-        public ResultCode result;
-        public UInt32 extra;
-
-        private TraceLog log;
-
-        public BeldetroDrvResult(ResultCode code, UInt32 e = 0)
-        {
-            int offs = 0;
-            log = TraceLog.getLogger("BeldetroDrvReq.cs", "Beldetro Lateo");
-            valid = false;
-            version = 17;
-            reserve = 0;
-            typeId = DataTypeID.Result;
-            // 6-byte header plus a 2-byte code and a 4-byte extra gives 12 bytes.
-            len = 12;
-
-            result = code;
-            extra = e;
-            
-            /* fill serial */
-            serialBytes = new Byte[len];
-            serialBytes[offs++] = version;
-            serialBytes[offs++] = reserve;
-
-            byte[] typestr = BitConverter.GetBytes((UInt16)typeId);
-            Array.Copy(typestr, 0, serialBytes, offs, typestr.Length);
-            offs += typestr.Length;
-
-            byte[] lenstr = BitConverter.GetBytes(len);
-            Array.Copy(lenstr, 0, serialBytes, offs, lenstr.Length);
-            offs += lenstr.Length;
-
-            byte[] codestr = BitConverter.GetBytes((UInt16)result);
-            Array.Copy(codestr, 0, serialBytes, offs, codestr.Length);
-            offs += codestr.Length;
-
-            byte[] nonestr = BitConverter.GetBytes(extra);
-            Array.Copy(nonestr, 0, serialBytes, offs, nonestr.Length);
-            offs += nonestr.Length;
-
-            if (offs != len)
-            {
-                return;
-            }
-            valid = true;
-        }
-
-        public BeldetroDrvResult(byte[] data)
-        {
-            int offs = 0;
-            log = TraceLog.getLogger("BeldetroDrvReq.cs", "Beldetro Lateo");
-            valid = false;
-            if (data.Length < 12)
-            {
-                return;
-            }
-
-            version = data[offs++];
-            reserve = data[offs++];
-            typeId = (DataTypeID)BitConverter.ToInt16(data, offs);
-            offs += 2;
-
-            len = (UInt16)BitConverter.ToInt16(data, offs);
-            offs += 2;
-
-            if (version != 17
-                || reserve != 0
-                || typeId != DataTypeID.Result
-                || len > data.Length)
-            {
-                return;
-            }
-
-            result = (ResultCode)BitConverter.ToInt16(data, offs);
-            offs += 2;
-            extra = (UInt32)BitConverter.ToInt32(data, offs);
-            offs += 4;
-
-            // Invalid (0) and unknown codes are rejected, so only results 1 to 5 can parse as
-            // valid.
-            if (result != ResultCode.OK
-                && result != ResultCode.FAIL
-                && result != ResultCode.NotSupported
-                && result != ResultCode.InvalidData
-                && result != ResultCode.GenericError)
-            {
-                return;
-            }
-            serialBytes = new Byte[offs];
-
-            Array.Copy(data, serialBytes, offs);
-            valid = true;
-        }
-
-        public override bool IsValid()
-        {
-            return (len >= 8)
-                && (serialBytes.Length >= 8)
-                && (version == 17)
-                && (typeId == DataTypeID.Result)
-                && valid;
-        }
-        public override string ToString()
-        {
-            if (!valid)
-            {
-                return "Result-Invalid ";
-            }
-            return "Result<" + result.ToString() + "> ";
-        }
-    }
-    // end Result
-
-    public class BeldetroKeyField
-    {
-        private byte[] KeyData;
-
-
-        public BeldetroKeyField(byte[] data)
-        {
-            KeyData = data;
-        }
-
-        /// <summary>
-        /// Reads key number keynum of length size from the table. A null, empty or too-short table
-        /// gives an empty array, never an exception. With alg 1 the bytes are gathered by a scan
-        /// pattern, any other alg copies them linearly. Every output byte is XORed with 0xa5.
-        /// </summary>
-        public byte[] getKey(int keynum, int size, int alg = 0)
-        {
-            if (KeyData == null || KeyData.Length == 0)
-            {
-                return new byte[0];
-            }
-            if (size > KeyData.Length)
-            {
-                return new byte[0];
-            }
-
-            byte[] buffer = new byte[size];
-
-            //just a quick workaround, protection against unsafe key access outside of the structures boundaries
-            if (size * (keynum + 1) > KeyData.Length)
-            {
-                // For keynum >= 0, keynum * size + size <= KeyData.Length after this line holds.
-                keynum = keynum % (KeyData.Length / size);
-            }
-            int blocks = KeyData.Length / size;
-                       
-            int pos, i, j;
-
-
-            switch (alg)
-            {
-                case (int)(1): // 2 dimensional scan pattern
-
-                    for (j = 0; j < size; j++)
-                    {
-                        // calculate access index (2D)
-                        pos = (((keynum * size) + ((j + keynum) * (size + 1))) % KeyData.Length);
-                        buffer[j] = (byte)(KeyData[pos] ^ 0xa5); // enforce some kind of "encryption"
-                    }
-
-                    break;
-                case (int)(0): // call default action
-                default:
-                // linear memory copy without any transforms
-                {
-                    for (i = 0; i < size; i++)
-                    {
-                        // This stays in range only because keynum was wrapped above and size is no
-                        // larger than the table.
-                        pos = (keynum * size) + i;
-                        buffer[i] = (byte)(KeyData[pos] ^ 0xa5); // enforce some kind of "encryption" 
-                    }
-                    break;
-                }                
-            }        
-            return buffer;
-        }
-        // key data placeholder
-        public static byte[] DefaultKeyData = new Byte[] {
-            0x00
-    };
-    }
+	[AttributeUsage(AttributeTargets.Class | AttributeTargets.Struct | AttributeTargets.Enum |
+	                 AttributeTargets.Constructor | AttributeTargets.Method | AttributeTargets.Field |
+	                 AttributeTargets.Interface | AttributeTargets.Delegate,
+	                AllowMultiple = false, Inherited = false)]
+	public sealed class BeldetroDrvReq  : Attribute
+	{
+
+		public const UInt32 GENERIC_READ 					= 0x80000000;
+		public const UInt32 GENERIC_WRITE 				= 0x40000000;
+		public const UInt32 GENERIC_EXECUTE 			= 0x20000000;
+		public const UInt32 GENERIC_ALL 					= 0x10000000;
+		
+		public const UInt32 FILE_SHARE_READ 			= 0x00000001;
+		public const UInt32 FILE_SHARE_WRITE 			= 0x00000002;
+		public const UInt32 FILE_SHARE_DELETE 			= 0x00000004;
+		
+		public const UInt32 CREATE_NEW 					= 1;
+		public const UInt32 CREATE_ALWAYS 				= 2;
+		public const UInt32 OPEN_EXISTING 				= 3;
+		public const UInt32 OPEN_ALWAYS 					= 4;
+		public const UInt32 TRUNCATE_EXISTING 			= 5;
+
+		[DllImport("kernel32.dll")]
+		public static extern UInt32 CloseHandle(	UInt32 handle);
+
+		[DllImport("kernel32.dll", SetLastError = true, CharSet=CharSet.Auto)]
+		public static extern bool DeviceIoControl(
+		[MarshalAs(UnmanagedType.U4)] UInt32 hDevice,
+		[MarshalAs(UnmanagedType.U4)] UInt32 dwIoControlCode, 
+		IntPtr lpInBuffer, 
+		[MarshalAs(UnmanagedType.U4)] UInt32 nInBufferSize,
+		IntPtr lpOutBuffer,
+		[MarshalAs(UnmanagedType.U4)] UInt32 nOutBufferSize, 
+		[MarshalAs(UnmanagedType.U4)] out Int32 lpBytesReturned, 
+		[MarshalAs(UnmanagedType.U4)] UInt32 lpOverlapped);
+		
+		[DllImport("kernel32.dll", SetLastError = true, CharSet=CharSet.Auto)]
+		public static extern UInt32 CreateFile (
+		[MarshalAs(UnmanagedType.LPTStr)] String lpFileName, 
+		[MarshalAs(UnmanagedType.U4)] UInt32 dwDesiredAccess, 
+		[MarshalAs(UnmanagedType.U4)] UInt32 dwShareMode,
+		[MarshalAs(UnmanagedType.LPStruct)] SecurityAttributes lpSecurityAttributes, 
+		[MarshalAs(UnmanagedType.U4)] UInt32 dwCreationDisposition, 
+		[MarshalAs(UnmanagedType.U4)] UInt32 dwFlagsAndAttributes, 
+		[MarshalAs(UnmanagedType.U4)] UInt32 hTemplateFile);
+
+		// see https://learn.microsoft.com/en-us/windows/win32/api/fltuser/nf-fltuser-filterconnectcommunicationport
+		[DllImport("fltlib")]
+		public static extern int FilterConnectCommunicationPort(
+			[MarshalAs(UnmanagedType.LPWStr)] string portName,
+			UInt32 options,
+			IntPtr context,
+			UInt32 sizeOfContext,
+			IntPtr securityAttributes,
+			ref IntPtr portPtr);
+
+		[DllImport("Kernel32", SetLastError = true)]
+		public static extern bool CloseHandle(IntPtr hPort);
+
+		// see https://learn.microsoft.com/en-us/windows/win32/api/fltuser/nf-fltuser-filtersendmessage
+		[DllImport("fltlib", SetLastError = true)]
+		public static extern int FilterSendMessage(IntPtr hPort, 
+			IntPtr lpInBuffer, UInt32 dwInBufferSize, 
+			IntPtr lpOutBuffer, Int32 dwOutBufferSize, out int lpBytesReturned);
+
+		[StructLayout(LayoutKind.Sequential)]
+		public class SecurityAttributes
+		{
+			public int nLength = Marshal.SizeOf(typeof(SecurityAttributes));
+			public IntPtr lpSecurityDescriptor = IntPtr.Zero;
+			public bool bInheritHandle = false;
+		}
+		
+		[StructLayout( LayoutKind.Sequential, Pack=1 )]
+	    public struct IoctlBuffer
+	    {
+	    	public FixedBytes buffer;
+	    	
+	    	[StructLayout(LayoutKind.Sequential, Size=4096)]
+	    	[System.Runtime.CompilerServices.UnsafeValueType]
+	    	public struct FixedBytes {
+	    		public byte FixedElementField;
+	    	}
+	    }
+
+		// client/driver keys and nonce should be negotiated at a higher level
+		// ie. protocol should have MsgTypes like VerifyID and Challenge/Response
+		public static byte[] DriverRequestNonce(	string drivername, BeldetroKeyField kf )
+		{
+			byte[] NonceArray = new byte[0];
+			TraceLog log = TraceLog.getLogger("BeldetroDrvReq.cs", "Beldetro Lateo");
+			UInt32 i;
+			
+			// The nonce request is sent with a null nonce, since none is known yet; the reply
+			// carries the nonce to use for the next request.
+			BeldetroDrvNonce nreq = new BeldetroDrvNonce(null, 0);
+			BeldetroDrvCryptMsg cmsg = new BeldetroDrvCryptMsg(kf, MsgType.Get, nreq, null);
+			BeldetroDrvCryptMsg crepl;
+
+			try {
+				crepl = (BeldetroDrvCryptMsg) DriverDoRequest(drivername, kf, cmsg, "GetNonce");
+				if (crepl.valid && crepl.typeId==DataTypeID.CryptMsg)	{
+					BeldetroDrvNonce rr = (BeldetroDrvNonce) crepl.Msg;
+					if (rr.valid && rr.typeId == DataTypeID.Nonce)	{
+						// Copies only nonceLen bytes, so nonceData may be longer than the nonce it
+						// holds.
+						NonceArray = new byte[rr.nonceLen];
+						for (i=0; i< NonceArray.Length; ++i)
+							NonceArray[i] = rr.nonceData[i];
+					}
+				}
+			} catch (Exception ) {
+				NonceArray = new byte[0];
+			}
+			return NonceArray;
+		}
+
+		
+		public static BeldetroDrvMessage DriverRequestMsg(	string drivername, BeldetroKeyField kf, BeldetroDrvMessage msg, MsgType msgtype)
+		{
+			string rqstName = msgtype.ToString() + "-" + msg.typeId.ToString();
+			TraceLog log = TraceLog.getLogger("BeldetroDrvReq.cs", "Beldetro Lateo");
+			BeldetroDrvMessage rmsg = new BeldetroDrvMessage();
+			byte[] Nonce;
+			Nonce = DriverRequestNonce( drivername, kf);
+			// With no nonce, the request is never sent and an empty default message is returned.
+			if (Nonce.Length == 0)
+				return rmsg;
+			
+			BeldetroDrvCryptMsg cmsg = new BeldetroDrvCryptMsg(kf, msgtype, msg, Nonce);
+			
+			rmsg = DriverDoRequest(drivername, kf, cmsg, rqstName);
+			try {
+			if (rmsg!=null)	
+				if (rmsg.IsValid() && rmsg.typeId == DataTypeID.CryptMsg )
+				{
+					// The reply is unwrapped to its inner message, and that inner message is
+					// returned only if it is itself valid; any other outcome yields an empty
+					// default message.
+					BeldetroDrvCryptMsg c_rmsg = rmsg as BeldetroDrvCryptMsg;
+					rmsg = c_rmsg.Msg;
+					if (rmsg.IsValid())
+						return rmsg;
+				}
+			} catch (Exception ) {}
+			return new BeldetroDrvMessage();
+		}
+		
+		
+		private static BeldetroDrvMessage DriverDoRequest(string drivername, BeldetroKeyField kf, BeldetroDrvMessage msg, string requestName="" )
+		{
+			IntPtr pData = IntPtr.Zero;
+			byte[] ObjectIn = new byte[0];
+			BeldetroDrvMessage omsg = new BeldetroDrvMessage();
+			TraceLog log = TraceLog.getLogger("BeldetroDrvReq.cs", "Beldetro Lateo");
+			
+			DataTypeID type = msg.typeId;
+
+			if (drivername.Equals("Beldetro")) {
+				ObjectIn = DriverIoctlBytes(drivername, msg.serialBytes, requestName );
+			} else if (drivername.Equals("BeldetroFS")) {
+				ObjectIn = DriverFltSendBytes(drivername, msg.serialBytes, requestName);
+			} else if (drivername.StartsWith("TCP")) {
+				ObjectIn = DriverTcpSendObj( drivername, msg.serialBytes, requestName);
+			} else if (drivername.StartsWith("PIPE")) {
+				ObjectIn = DriverPipeSendObj( drivername, msg.serialBytes, requestName);
+
+			}
+			// An empty reply is never decrypted, so every transport failure becomes a default
+			// message.
+			if (ObjectIn.Length > 0)
+			{
+				omsg = new BeldetroDrvCryptMsg(kf, ObjectIn);
+			}
+
+			return omsg;
+		}
+
+		private static byte[] DriverIoctlBytes( string drivername, byte[] msgBytes, 
+			string requestName = "")
+		{
+			IntPtr pData = IntPtr.Zero;
+			UInt32 hDevice;
+			int ioctlIn;
+			byte[] ObjectIn = new byte[0];
+			TraceLog log = TraceLog.getLogger("BeldetroDrvReq.cs", "Beldetro Lateo");
+			SecurityAttributes secAttr = new SecurityAttributes();
+			// Marshal.SizeOf gives the real struct size; the field initializer already sets the
+			// same value.
+			secAttr.nLength = (UInt16)Marshal.SizeOf(secAttr);
+			secAttr.lpSecurityDescriptor = IntPtr.Zero;
+			secAttr.bInheritHandle = false;
+	
+			hDevice = CreateFile(@"\\.\" + drivername , GENERIC_READ|GENERIC_WRITE, FILE_SHARE_WRITE, 
+			secAttr, OPEN_EXISTING, 0, 0);
+			// Only "file not found" and "path not found" stop here; other CreateFile errors still
+			// go on to DeviceIoControl.
+			Int32 err = Marshal.GetLastWin32Error();
+			if (err  == 0x2)	// file not found
+				return ObjectIn;
+			if (err == 0x3)		// path not found
+				return ObjectIn;
+			
+			// CTL_CODE(40001, 0x902, METHOD_BUFFERED, FILE_ANY_ACCESS)
+			UInt32 ioCode = 0x9C412408;
+			int buffSize = msgBytes.Length;
+			// Requests larger than 4096 bytes are refused before any native memory is allocated.
+			if (buffSize > Marshal.SizeOf(typeof(IoctlBuffer))) {
+				CloseHandle(hDevice);
+				return ObjectIn;
+			}
+
+			// The buffer serves both input and output, so it is given at least 200 bytes of room
+			// for the reply even when the request is shorter; for example, a 40-byte request gets
+			// a 200-byte buffer.
+			if (buffSize<200)
+				buffSize = 200;
+
+			IntPtr pMsgBytes = Marshal.AllocHGlobal(buffSize); 
+			if (pMsgBytes == IntPtr.Zero )
+				return ObjectIn;
+			
+			try {
+				Marshal.Copy(msgBytes, 0, pMsgBytes, msgBytes.Length);
+				// METHOD_BUFFERED lets the same buffer carry the request in and the reply out, so
+				// the reply overwrites the request in place.
+				DeviceIoControl(hDevice, ioCode, pMsgBytes, (uint)msgBytes.Length, 
+					pMsgBytes, (uint)buffSize, out ioctlIn, 0);
+				
+				// The reply length comes from lpBytesReturned; a return of zero leaves ObjectIn
+				// empty.
+				if (ioctlIn>0) {
+					ObjectIn = new byte[ioctlIn];
+					Marshal.Copy(pMsgBytes, ObjectIn, 0, ioctlIn);
+				}
+			} finally {
+				Marshal.FreeHGlobal(pMsgBytes);
+			}
+			CloseHandle(hDevice);
+			
+			return ObjectIn;
+		}
+
+		// use a filter port for this one
+		private static byte[] DriverFltSendBytes( string drivername, byte[] msgBytes, string requestName = "")
+		{
+			int iolen;
+			byte[] ObjectIn = new byte[0];
+			TraceLog log = TraceLog.getLogger("BeldetroDrvReq.cs", "Beldetro Lateo");
+			// establish connection to the filter communication port named after the driver
+			IntPtr pHandle = IntPtr.Zero;
+			// The port name is the driver name with a leading backslash; for example, "BeldetroFS"
+			// becomes "\BeldetroFS". A negative HRESULT means the connect failed.
+			int ioctlIn = FilterConnectCommunicationPort(@"\" + drivername, 0, IntPtr.Zero, 0, IntPtr.Zero, ref pHandle);	
+
+			if (ioctlIn<0)		// error
+				return ObjectIn;
+			
+			int buffSize = msgBytes.Length;
+			if (buffSize > Marshal.SizeOf(typeof(IoctlBuffer))) {
+				CloseHandle(pHandle);
+				return ObjectIn;
+			}
+			// The same 200-byte minimum and shared in/out buffer are used here as in the device
+			// control path.
+			if (buffSize<200)
+				buffSize = 200;
+
+			IntPtr pMsgBytes = Marshal.AllocHGlobal(buffSize); 
+			if (pMsgBytes == IntPtr.Zero ) {
+				CloseHandle(pHandle);
+				return ObjectIn;
+			}
+			
+			try {
+			Marshal.Copy(msgBytes, 0, pMsgBytes, msgBytes.Length);
+
+			FilterSendMessage(pHandle, pMsgBytes, (UInt32)msgBytes.Length, pMsgBytes, buffSize, out iolen);
+			
+			if (iolen>0) {
+				
+				ObjectIn = new byte[iolen];
+				Marshal.Copy(pMsgBytes, ObjectIn, 0, iolen);
+			}
+			}	catch ( Exception ) { }
+			Marshal.FreeHGlobal(pMsgBytes);
+			CloseHandle(pHandle);
+			
+			return ObjectIn;
+		}
+
+		private static byte[] DriverTcpSendObj( string drivername, byte[] msgBytes, string requestName = "")
+		{
+			int ioctlIn = 0;
+			byte[] ObjectIn = new byte[0];
+			byte[] recvBytes = new Byte[4096];
+			TraceLog log = TraceLog.getLogger("BeldetroDrvReq.cs", "Beldetro Lateo");
+			
+			char[] delim = {':'};
+			// Expects exactly "TCP:host:port"; any other number of colon-separated parts returns
+			// an empty reply.
+			String[] elems = drivername.Split(delim);
+			if (elems.Length != 3) return ObjectIn;
+		
+			try {
+				System.Net.Sockets.TcpClient clientSocket = new System.Net.Sockets.TcpClient(elems[1], Convert.ToInt32(elems[2])); 
+			System.Net.Sockets.NetworkStream nns = clientSocket.GetStream();
+
+			nns.Write(msgBytes, 0, msgBytes.Length);
+			// Reads only once, into a 4096-byte buffer, so a reply longer than that, or one split
+			// across packets, arrives truncated.
+			ioctlIn = nns.Read(recvBytes, 0, recvBytes.Length);
+			
+			if (ioctlIn>0) {
+				ObjectIn = new byte[ioctlIn];
+				Array.Copy(recvBytes, ObjectIn, ioctlIn);
+			}
+			nns.Close();
+			clientSocket.Close();
+			} catch (Exception ) { }
+			
+			return ObjectIn;
+		}
+
+		private static byte[] DriverPipeSendObj( string drivername, byte[] msgBytes, string requestName = "")
+		{
+			int ioctlIn = 0;
+			byte[] ObjectIn = new byte[0];
+			byte[] recvBytes = new Byte[4096];
+			TraceLog log = TraceLog.getLogger("BeldetroDrvReq.cs", "Beldetro Lateo");
+
+			char[] delim = {':'};
+			String[] elems = drivername.Split(delim);
+			// Expects exactly "PIPE:name", and the pipe is always opened on the local machine
+			// (".").
+			if (elems.Length != 2) return ObjectIn;
+		
+			try {
+				System.IO.Pipes.NamedPipeClientStream nns = new System.IO.Pipes.NamedPipeClientStream(".", elems[1], System.IO.Pipes.PipeDirection.InOut);
+				Console.Write("DriverPipeSendObj(): Attempting to connect to pipe...");
+				// Waits at most two seconds for a server pipe of that name; a timeout ends in the
+				// catch below with an empty reply.
+				nns.Connect(2000);
+				nns.Write(msgBytes, 0, msgBytes.Length);
+				ioctlIn = nns.Read(recvBytes, 0, recvBytes.Length);
+				
+				if (ioctlIn>0) {
+					ObjectIn = new byte[ioctlIn];
+					Array.Copy(recvBytes, ObjectIn, ioctlIn);
+				}
+				nns.Close();
+			} catch (Exception ) { }
+			
+			return ObjectIn;
+		}
+
+	}
 }
