@@ -43,7 +43,7 @@ internal static class EmbeddedAssemblyLoader
         string fullName = Convert.ToBase64String(Encoding.UTF8.GetBytes(shortName));
         // The list is read in triples: encoded name, resource id, encoded file name. Its length
         // must be a multiple of three because i + 1 and i + 2 are read.
-        string[] list = ba.aaw(555713267).Split(new char[] { ',' });
+        string[] list = StringTable.Get(555713267).Split(new char[] { ',' });
 
         bool comp = false;
         bool deflate = false;
@@ -185,22 +185,22 @@ internal static class EmbeddedAssemblyLoader
             foreach (string itm in parts)
             {
                 part = itm.Trim();
-                if (part.StartsWith(ba.aaw(555713130), System.StringComparison.Ordinal))
+                if (part.StartsWith(StringTable.Get(555713130), System.StringComparison.Ordinal))
                 {
-                    this.Version = new System.Version(part.Substring(ba.aaw(555713130).Length));
+                    this.Version = new System.Version(part.Substring(StringTable.Get(555713130).Length));
                 }
-                else if (part.StartsWith(ba.aaw(555713147), System.StringComparison.Ordinal))
+                else if (part.StartsWith(StringTable.Get(555713147), System.StringComparison.Ordinal))
                 {
-                    this.Culture = part.Substring(ba.aaw(555713147).Length);
+                    this.Culture = part.Substring(StringTable.Get(555713147).Length);
                     // A sentinel value is stored as null, and ToFullName writes the sentinel back,
                     // so round-tripping keeps the text unchanged.
-                    if (this.Culture == ba.aaw(555713160))
+                    if (this.Culture == StringTable.Get(555713160))
                         this.Culture = null;
                 }
-                else if (part.StartsWith(ba.aaw(555713182), System.StringComparison.Ordinal))
+                else if (part.StartsWith(StringTable.Get(555713182), System.StringComparison.Ordinal))
                 {
-                    this.PublicKeyToken = part.Substring(ba.aaw(555713182).Length);
-                    if (this.PublicKeyToken == ba.aaw(555713204))
+                    this.PublicKeyToken = part.Substring(StringTable.Get(555713182).Length);
+                    if (this.PublicKeyToken == StringTable.Get(555713204))
                         this.PublicKeyToken = null;
                 }
                 else
@@ -220,10 +220,10 @@ internal static class EmbeddedAssemblyLoader
             builder.Append(Name);
             if (appendVersion)
             {
-                builder.Append(ba.aaw(555713209)).Append(this.Version);
+                builder.Append(StringTable.Get(555713209)).Append(this.Version);
             }
-            builder.Append(ba.aaw(555713224)).Append(this.Culture ?? ba.aaw(555713160));
-            builder.Append(ba.aaw(555713243)).Append(this.PublicKeyToken ?? ba.aaw(555713204));
+            builder.Append(StringTable.Get(555713224)).Append(this.Culture ?? StringTable.Get(555713160));
+            builder.Append(StringTable.Get(555713243)).Append(this.PublicKeyToken ?? StringTable.Get(555713204));
             return builder.ToString();
         }
     }
@@ -320,7 +320,7 @@ internal static class EmbeddedAssemblyLoader
     [MethodImpl(MethodImplOptions.NoInlining)]
     static byte[] Decompress(byte[] a)
     {
-        string rid = ba.aaw(555713403);
+        string rid = StringTable.Get(555713403);
         byte[] key = Convert.FromBase64String(rid);
         Verifier.ek(key);
         Rc4Generator rc4 = new Rc4Generator(key);

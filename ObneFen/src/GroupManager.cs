@@ -17,7 +17,7 @@ using Shared;
 /// </summary>
 public sealed class GroupManager
 {
-	private static TraceLog Log = TraceLog.getLogger(StringTable.aaw(555732481), StringTable.aaw(555732499));
+	private static TraceLog Log = TraceLog.getLogger(StringTable.Get(555732481), StringTable.Get(555732499));
 
 	public ComputerEntry[] ComputerEntries;
 	public GroupEntry[] GroupEntries;
@@ -126,7 +126,7 @@ public sealed class GroupManager
 			return false;
 		}
 
-		TraceMessage(config, StringTable.aaw(555732524));
+		TraceMessage(config, StringTable.Get(555732524));
 
 		// LoadConfig discards all current state. The clear calls set HasPendingChanges, which
 		// Connect resets after a successful load.
@@ -167,7 +167,7 @@ public sealed class GroupManager
 			return config;
 		}
 
-		TraceMessage(config, StringTable.aaw(555732543));
+		TraceMessage(config, StringTable.Get(555732543));
 
 		// GroupEntries is kept in CompareTo order, so groups appear in the built config in that
 		// order.
@@ -175,7 +175,7 @@ public sealed class GroupManager
 			config = AppendGroup(config, entry);
 		}
 
-		TraceMessage(config, StringTable.aaw(555732580));
+		TraceMessage(config, StringTable.Get(555732580));
 
 		// Advanced settings are not rebuilt from the arrays. They are carried over from the
 		// current ActiveConfig.
@@ -756,7 +756,7 @@ public sealed class GroupManager
 		string[] d = new string[ij.Count];
 		int i = 0;
 		foreach (IPRangeException j in ij)
-			d[i++] = FormatIp(j.Start) + StringTable.aaw(555732598) + FormatIp(j.End);
+			d[i++] = FormatIp(j.Start) + StringTable.Get(555732598) + FormatIp(j.End);
 		return d;
 	}
     public string[] GetPortExceptionStrings(Groupconfig config)
@@ -774,7 +774,7 @@ public sealed class GroupManager
 		string[] d = new string[ij.Count];
 		int i = 0;
 		foreach (PortRangeException j in ij)
-			d[i++] = j.Start.ToString() + StringTable.aaw(555732598) + j.End.ToString();
+			d[i++] = j.Start.ToString() + StringTable.Get(555732598) + j.End.ToString();
 		return d;
 	}
     /// <summary>
@@ -786,9 +786,9 @@ public sealed class GroupManager
 		byte[] bytes = BitConverter.GetBytes(value);
 		return (
 			bytes[3] +
-			StringTable.aaw(555732600) + bytes[2] +
-			StringTable.aaw(555732600) + bytes[1] +
-			StringTable.aaw(555732600) + bytes[0]);
+			StringTable.Get(555732600) + bytes[2] +
+			StringTable.Get(555732600) + bytes[1] +
+			StringTable.Get(555732600) + bytes[0]);
 	}
     private void AddComputerToGroup(Computer computer, Group group)
     {
@@ -815,7 +815,7 @@ public sealed class GroupManager
 				IAsyncResult IAR = socket.BeginConnect(address, 9050, null, null);
 				bool success = IAR.AsyncWaitHandle.WaitOne(5000, true);
 				if (!success) {
-					throw (new ApplicationException(StringTable.aaw(555732608)));
+					throw (new ApplicationException(StringTable.Get(555732608)));
 				}
 				client.Client = socket;
 				if (LicenseTools.ObjectSendSecure(client.GetStream(), request, HardwareIdProvider.GetHardwareId(), true)) {
@@ -856,7 +856,7 @@ public sealed class GroupManager
 				IAsyncResult IAR = socket.BeginConnect(address, 9050, null, null);
 				bool success = IAR.AsyncWaitHandle.WaitOne(5000, true);
 				if (!success) {
-					throw (new ApplicationException(StringTable.aaw(555732608)));
+					throw (new ApplicationException(StringTable.Get(555732608)));
 				}
 				client.Client = socket;
 				if (LicenseTools.ObjectSendSecure(client.GetStream(), request, HardwareIdProvider.GetHardwareId(), true)) {

@@ -87,20 +87,20 @@ public sealed class LicenseForm2 : Form
         // btnClose
         // 
         this.btnClose.Location = new Point(291, 325);
-        this.btnClose.Name = ba.aaw(555715722);
+        this.btnClose.Name = StringTable.Get(555715722);
         this.btnClose.Size = new Size(75, 23);
         this.btnClose.TabIndex = 0;
-        this.btnClose.Text = ba.aaw(555731693);
+        this.btnClose.Text = StringTable.Get(555731693);
         this.btnClose.UseVisualStyleBackColor = true;
         this.btnClose.Click += new EventHandler(this.btnClose_Click);
         // 
         // btnRefresh
         // 
         this.btnRefresh.Location = new Point(30, 325);
-        this.btnRefresh.Name = ba.aaw(555715743);
+        this.btnRefresh.Name = StringTable.Get(555715743);
         this.btnRefresh.Size = new Size(117, 23);
         this.btnRefresh.TabIndex = 1;
-        this.btnRefresh.Text = ba.aaw(555715759);
+        this.btnRefresh.Text = StringTable.Get(555715759);
         this.btnRefresh.UseVisualStyleBackColor = true;
         this.btnRefresh.Click += new EventHandler(this.btnRefresh_Click);
         // 
@@ -109,76 +109,76 @@ public sealed class LicenseForm2 : Form
         this.label11.AutoSize = true;
         this.label11.BackColor = Color.Transparent;
         this.label11.Location = new Point(18, 20);
-        this.label11.Name = ba.aaw(555715781);
+        this.label11.Name = StringTable.Get(555715781);
         this.label11.Size = new Size(76, 13);
         this.label11.TabIndex = 2;
-        this.label11.Text = ba.aaw(555715793);
+        this.label11.Text = StringTable.Get(555715793);
         // 
         // lbl_Note
         // 
         this.lbl_Note.AutoSize = true;
         this.lbl_Note.BackColor = Color.Transparent;
         this.lbl_Note.Location = new Point(18, 40);
-        this.lbl_Note.Name = ba.aaw(555715820);
+        this.lbl_Note.Name = StringTable.Get(555715820);
         this.lbl_Note.Size = new Size(79, 13);
         this.lbl_Note.TabIndex = 3;
-        this.lbl_Note.Text = ba.aaw(555715833);
+        this.lbl_Note.Text = StringTable.Get(555715833);
         // 
         // lb_Note
         // 
         this.lb_Note.AutoSize = true;
         this.lb_Note.BackColor = Color.Transparent;
         this.lb_Note.Location = new Point(18, 60);
-        this.lb_Note.Name = ba.aaw(555715863);
+        this.lb_Note.Name = StringTable.Get(555715863);
         this.lb_Note.Size = new Size(82, 13);
         this.lb_Note.TabIndex = 4;
-        this.lb_Note.Text = ba.aaw(555715875);
+        this.lb_Note.Text = StringTable.Get(555715875);
         // 
         // lbZus
         // 
         this.lbZus.AutoSize = true;
         this.lbZus.BackColor = Color.Transparent;
         this.lbZus.Location = new Point(119, 20);
-        this.lbZus.Name = ba.aaw(555715896);
+        this.lbZus.Name = StringTable.Get(555715896);
         this.lbZus.Size = new Size(13, 13);
         this.lbZus.TabIndex = 5;
-        this.lbZus.Text = ba.aaw(555715913);
+        this.lbZus.Text = StringTable.Get(555715913);
         // 
         // lb_Zus
         // 
         this.lb_Zus.AutoSize = true;
         this.lb_Zus.BackColor = Color.Transparent;
         this.lb_Zus.Location = new Point(119, 40);
-        this.lb_Zus.Name = ba.aaw(555715921);
+        this.lb_Zus.Name = StringTable.Get(555715921);
         this.lb_Zus.Size = new Size(13, 13);
         this.lb_Zus.TabIndex = 6;
-        this.lb_Zus.Text = ba.aaw(555715913);
+        this.lb_Zus.Text = StringTable.Get(555715913);
         // 
         // lb_Ip
         // 
         this.lb_Ip.AutoSize = true;
         this.lb_Ip.BackColor = Color.Transparent;
         this.lb_Ip.Location = new Point(119, 60);
-        this.lb_Ip.Name = ba.aaw(555715943);
+        this.lb_Ip.Name = StringTable.Get(555715943);
         this.lb_Ip.Size = new Size(10, 13);
         this.lb_Ip.TabIndex = 7;
-        this.lb_Ip.Text = ba.aaw(555715682);
+        this.lb_Ip.Text = StringTable.Get(555715682);
         // 
         // lbl_ValidTo
         // 
         this.lbl_ValidTo.AutoSize = true;
         this.lbl_ValidTo.BackColor = Color.Transparent;
         this.lbl_ValidTo.Location = new Point(27, 233);
-        this.lbl_ValidTo.Name = ba.aaw(555715956);
+        this.lbl_ValidTo.Name = StringTable.Get(555715956);
         this.lbl_ValidTo.Size = new Size(80, 13);
         this.lbl_ValidTo.TabIndex = 8;
-        this.lbl_ValidTo.Text = ba.aaw(555715968);
+        this.lbl_ValidTo.Text = StringTable.Get(555715968);
         // 
         // tbMessages
         // 
         this.tbMessages.Location = new Point(47, 249);
         this.tbMessages.Multiline = true;
-        this.tbMessages.Name = ba.aaw(555715998);
+        this.tbMessages.Name = StringTable.Get(555715998);
         this.tbMessages.ReadOnly = true;
         this.tbMessages.ScrollBars = ScrollBars.Vertical;
         this.tbMessages.Size = new Size(300, 58);
@@ -189,41 +189,41 @@ public sealed class LicenseForm2 : Form
         this.lb_Customer.AutoSize = true;
         this.lb_Customer.BackColor = Color.Transparent;
         this.lb_Customer.Location = new Point(119, 0);
-        this.lb_Customer.Name = ba.aaw(555716015);
+        this.lb_Customer.Name = StringTable.Get(555716015);
         this.lb_Customer.Size = new Size(10, 13);
         this.lb_Customer.TabIndex = 12;
-        this.lb_Customer.Text = ba.aaw(555715682);
+        this.lb_Customer.Text = StringTable.Get(555715682);
         // 
         // lb_ValidToString
         // 
         this.lb_ValidToString.AutoSize = true;
         this.lb_ValidToString.BackColor = Color.Transparent;
         this.lb_ValidToString.Location = new Point(152, 211);
-        this.lb_ValidToString.Name = ba.aaw(555716037);
+        this.lb_ValidToString.Name = StringTable.Get(555716037);
         this.lb_ValidToString.Size = new Size(10, 13);
         this.lb_ValidToString.TabIndex = 14;
-        this.lb_ValidToString.Text = ba.aaw(555715682);
+        this.lb_ValidToString.Text = StringTable.Get(555715682);
         // 
         // lbCustomer
         // 
         this.lbCustomer.AutoSize = true;
         this.lbCustomer.BackColor = Color.Transparent;
         this.lbCustomer.Location = new Point(27, 211);
-        this.lbCustomer.Name = ba.aaw(555716049);
+        this.lbCustomer.Name = StringTable.Get(555716049);
         this.lbCustomer.Size = new Size(73, 13);
         this.lbCustomer.TabIndex = 13;
-        this.lbCustomer.Text = ba.aaw(555716072);
+        this.lbCustomer.Text = StringTable.Get(555716072);
         // 
         // gbLizenz
         // 
         this.gbLizenz.BackColor = Color.Transparent;
         this.gbLizenz.Controls.Add(this.tableLayoutPanel);
         this.gbLizenz.Location = new Point(30, 89);
-        this.gbLizenz.Name = ba.aaw(555715076);
+        this.gbLizenz.Name = StringTable.Get(555715076);
         this.gbLizenz.Size = new Size(336, 108);
         this.gbLizenz.TabIndex = 15;
         this.gbLizenz.TabStop = false;
-        this.gbLizenz.Text = ba.aaw(555715088);
+        this.gbLizenz.Text = StringTable.Get(555715088);
         // 
         // tableLayoutPanel
         // 
@@ -241,7 +241,7 @@ public sealed class LicenseForm2 : Form
         this.tableLayoutPanel.Controls.Add(this.lb_Zus, 2, 2);
         this.tableLayoutPanel.Dock = System.Windows.Forms.DockStyle.Top;
         this.tableLayoutPanel.Location = new Point(3, 16);
-        this.tableLayoutPanel.Name = ba.aaw(555745011);
+        this.tableLayoutPanel.Name = StringTable.Get(555745011);
         this.tableLayoutPanel.RowCount = 5;
         this.tableLayoutPanel.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Absolute, 20F));
         this.tableLayoutPanel.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Absolute, 20F));
@@ -256,10 +256,10 @@ public sealed class LicenseForm2 : Form
         this.label1.AutoSize = true;
         this.label1.BackColor = Color.Transparent;
         this.label1.Location = new Point(18, 0);
-        this.label1.Name = ba.aaw(555715118);
+        this.label1.Name = StringTable.Get(555715118);
         this.label1.Size = new Size(81, 13);
         this.label1.TabIndex = 11;
-        this.label1.Text = ba.aaw(555715139);
+        this.label1.Text = StringTable.Get(555715139);
         // 
         // LicenseForm2
         // 
@@ -275,13 +275,13 @@ public sealed class LicenseForm2 : Form
         this.Controls.Add(this.btnRefresh);
         this.Controls.Add(this.btnClose);
         FormBorderStyle = FormBorderStyle.FixedSingle;
-        this.Icon = (Icon)resources.GetObject(ba.aaw(555732464));
+        this.Icon = (Icon)resources.GetObject(StringTable.Get(555732464));
         this.MaximizeBox = false;
         this.MaximumSize = new Size(396, 380);
         this.MinimumSize = new Size(396, 380);
-        this.Name = ba.aaw(555715161);
+        this.Name = StringTable.Get(555715161);
         this.SizeGripStyle = SizeGripStyle.Hide;
-        this.Text = ba.aaw(555715176);
+        this.Text = StringTable.Get(555715176);
         this.FormClosing += new FormClosingEventHandler(this.CustomerPanelMainForm_FormClosing);
         this.Load += new EventHandler(this.CustomerPanelMainForm_Load);
         this.gbLizenz.ResumeLayout(false);
@@ -292,7 +292,7 @@ public sealed class LicenseForm2 : Form
     }
     #endregion
 
-    private static TraceLog log = TraceLog.getLogger(ba.aaw(555715710), ba.aaw(555732499));
+    private static TraceLog log = TraceLog.getLogger(StringTable.Get(555715710), StringTable.Get(555732499));
     private void CustomerPanelMainForm_Load(object sender, EventArgs e)
     {
         GetLicenseData().Load();
@@ -321,16 +321,16 @@ public sealed class LicenseForm2 : Form
     {
         // Every field is cleared first so that a missing licence or customer leaves no value from
         // an earlier refresh.
-        UpdateControl(lbZus, ba.aaw(555715682), lbZus.BackColor, lbZus.ForeColor);
-        UpdateControl(lb_Zus, ba.aaw(555715682), lb_Zus.BackColor, lb_Zus.ForeColor);
-        UpdateControl(lb_Ip, ba.aaw(555715682), lb_Ip.BackColor, lb_Ip.ForeColor);
-        UpdateControl(lb_ValidToString, ba.aaw(555715682), lb_ValidToString.BackColor, lb_ValidToString.ForeColor);
+        UpdateControl(lbZus, StringTable.Get(555715682), lbZus.BackColor, lbZus.ForeColor);
+        UpdateControl(lb_Zus, StringTable.Get(555715682), lb_Zus.BackColor, lb_Zus.ForeColor);
+        UpdateControl(lb_Ip, StringTable.Get(555715682), lb_Ip.BackColor, lb_Ip.ForeColor);
+        UpdateControl(lb_ValidToString, StringTable.Get(555715682), lb_ValidToString.BackColor, lb_ValidToString.ForeColor);
         UpdateControl(lb_Customer, string.Empty, lb_Customer.BackColor, lb_Customer.ForeColor);
         UpdateControl(label1, string.Empty, label1.BackColor, label1.ForeColor);
 
         if (GetLicenseData().License == null)
         {
-            UpdateControl(tbMessages, ba.aaw(555715202), System.Drawing.Color.Salmon, System.Drawing.Color.Black);
+            UpdateControl(tbMessages, StringTable.Get(555715202), System.Drawing.Color.Salmon, System.Drawing.Color.Black);
         }
         else
         {
@@ -338,7 +338,7 @@ public sealed class LicenseForm2 : Form
             if (!string.IsNullOrEmpty(GetLicenseData().License.Customer))
             {
                 UpdateControl(lb_Customer, GetLicenseData().License.Customer, lb_Customer.BackColor, lb_Customer.ForeColor);
-                UpdateControl(label1, ba.aaw(555715139), label1.BackColor, label1.ForeColor);
+                UpdateControl(label1, StringTable.Get(555715139), label1.BackColor, label1.ForeColor);
             }
             UpdateControl(lbZus, GetLicenseData().License.code, lbZus.BackColor, lbZus.ForeColor);
             UpdateControl(lb_Zus, GetLicenseData().License.MaxUser.ToString(), lb_Zus.BackColor, lb_Zus.ForeColor);

@@ -57,16 +57,16 @@ public sealed class NoticeForm : Form
         this.txtMessage.Enabled = false;
         this.txtMessage.Location = new System.Drawing.Point(12, 12);
         this.txtMessage.Multiline = true;
-        this.txtMessage.Name = ba.aaw(555743157);
+        this.txtMessage.Name = StringTable.Get(555743157);
         this.txtMessage.ReadOnly = true;
         this.txtMessage.Size = new System.Drawing.Size(493, 151);
         this.txtMessage.TabIndex = 0;
-        this.txtMessage.Text = resources.GetString(ba.aaw(555716272));
+        this.txtMessage.Text = resources.GetString(StringTable.Get(555716272));
         // 
         // txtInput
         // 
         this.txtInput.Location = new System.Drawing.Point(90, 203);
-        this.txtInput.Name = ba.aaw(555716300);
+        this.txtInput.Name = StringTable.Get(555716300);
         this.txtInput.Size = new System.Drawing.Size(415, 20);
         this.txtInput.TabIndex = 1;
         // 
@@ -74,28 +74,28 @@ public sealed class NoticeForm : Form
         // 
         this.lblInput.AutoSize = true;
         this.lblInput.Location = new System.Drawing.Point(12, 206);
-        this.lblInput.Name = ba.aaw(555731832);
+        this.lblInput.Name = StringTable.Get(555731832);
         this.lblInput.Size = new System.Drawing.Size(72, 13);
         this.lblInput.TabIndex = 2;
-        this.lblInput.Text = ba.aaw(555716317);
+        this.lblInput.Text = StringTable.Get(555716317);
         // 
         // btnLicence
         // 
         this.btnLicence.Location = new System.Drawing.Point(15, 242);
-        this.btnLicence.Name = ba.aaw(555716334);
+        this.btnLicence.Name = StringTable.Get(555716334);
         this.btnLicence.Size = new System.Drawing.Size(126, 23);
         this.btnLicence.TabIndex = 3;
-        this.btnLicence.Text = ba.aaw(555716357);
+        this.btnLicence.Text = StringTable.Get(555716357);
         this.btnLicence.UseVisualStyleBackColor = true;
         this.btnLicence.Click += new System.EventHandler(this.registerForm_btnLicence);
         // 
         // btnContact
         // 
         this.btnContact.Location = new System.Drawing.Point(147, 242);
-        this.btnContact.Name = ba.aaw(555716382);
+        this.btnContact.Name = StringTable.Get(555716382);
         this.btnContact.Size = new System.Drawing.Size(147, 23);
         this.btnContact.TabIndex = 4;
-        this.btnContact.Text = ba.aaw(555716404);
+        this.btnContact.Text = StringTable.Get(555716404);
         this.btnContact.UseVisualStyleBackColor = true;
         this.btnContact.Click += (object a, EventArgs e) =>
         {
@@ -103,7 +103,7 @@ public sealed class NoticeForm : Form
             try
             {
                 mailtoLink.StartInfo.UseShellExecute = true;
-                mailtoLink.StartInfo.FileName = ba.aaw(555741831);
+                mailtoLink.StartInfo.FileName = StringTable.Get(555741831);
                 mailtoLink.Start();
             }
             catch (Exception ex)
@@ -115,10 +115,10 @@ public sealed class NoticeForm : Form
         // btnExit
         // 
         this.btnExit.Location = new System.Drawing.Point(430, 242);
-        this.btnExit.Name = ba.aaw(555716439);
+        this.btnExit.Name = StringTable.Get(555716439);
         this.btnExit.Size = new System.Drawing.Size(75, 23);
         this.btnExit.TabIndex = 5;
-        this.btnExit.Text = ba.aaw(555716454);
+        this.btnExit.Text = StringTable.Get(555716454);
         this.btnExit.UseVisualStyleBackColor = true;
         this.btnExit.Click += (object a, EventArgs e) =>
             {
@@ -128,10 +128,10 @@ public sealed class NoticeForm : Form
         // btnMail
         // 
         this.btnMail.Location = new System.Drawing.Point(300, 242);
-        this.btnMail.Name = ba.aaw(555716459);
+        this.btnMail.Name = StringTable.Get(555716459);
         this.btnMail.Size = new System.Drawing.Size(124, 23);
         this.btnMail.TabIndex = 6;
-        this.btnMail.Text = ba.aaw(555716485);
+        this.btnMail.Text = StringTable.Get(555716485);
         this.btnMail.UseVisualStyleBackColor = true;
         this.btnMail.Click += new System.EventHandler(this.registerForm_btnMail);
         // 
@@ -149,11 +149,11 @@ public sealed class NoticeForm : Form
         this.Controls.Add(this.txtInput);
         this.Controls.Add(this.txtMessage);
         this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedDialog;
-        this.Name = ba.aaw(555716503);
+        this.Name = StringTable.Get(555716503);
         this.ShowIcon = false;
         this.ShowInTaskbar = false;
         this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
-        this.Text = ba.aaw(555732499);
+        this.Text = StringTable.Get(555732499);
         this.TopMost = true;
         this.ResumeLayout(false);
         this.PerformLayout();

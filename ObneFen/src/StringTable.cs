@@ -10,20 +10,4 @@ internal static class StringTable
 	{
 		return id.ToString(CultureInfo.InvariantCulture);
 	}
-
-	public static string aaw(int id)
-	{
-		return StringTable.Get(id);
-	}
-}
-
-/// <summary>
-/// Another name for the hidden string table; see StringTable.
-/// </summary>
-internal static class ba
-{
-	public static string aaw(int id)
-	{
-		return StringTable.Get(id);
-	}
 }

@@ -82,29 +82,29 @@ namespace ObneFen
             promptLabel.AutoSize = true;
             promptLabel.BackColor = Color.Transparent;
             promptLabel.Location = new Point(12, 9);
-            promptLabel.Name = StringTable.aaw(555731832);
+            promptLabel.Name = StringTable.Get(555731832);
             promptLabel.Size = new Size(130, 13);
             promptLabel.TabIndex = 0;
-            promptLabel.Text = StringTable.aaw(555742587);
+            promptLabel.Text = StringTable.Get(555742587);
 
             okButton.Location = new Point(15, 51);
-            okButton.Name = StringTable.aaw(555742317);
+            okButton.Name = StringTable.Get(555742317);
             okButton.Size = new Size(101, 23);
             okButton.TabIndex = 1;
-            okButton.Text = StringTable.aaw(555731693);
+            okButton.Text = StringTable.Get(555731693);
             okButton.UseVisualStyleBackColor = true;
             okButton.Click += new EventHandler(okButton_Click);
 
             cancelButton.Location = new Point(122, 51);
-            cancelButton.Name = StringTable.aaw(555742910);
+            cancelButton.Name = StringTable.Get(555742910);
             cancelButton.Size = new Size(90, 23);
             cancelButton.TabIndex = 2;
-            cancelButton.Text = StringTable.aaw(555731717);
+            cancelButton.Text = StringTable.Get(555731717);
             cancelButton.UseVisualStyleBackColor = true;
             cancelButton.Click += new EventHandler(cancelButton_Click);
 
             codeTextBox.Location = new Point(15, 25);
-            codeTextBox.Name = StringTable.aaw(555742618);
+            codeTextBox.Name = StringTable.Get(555742618);
             codeTextBox.Size = new Size(197, 20);
             codeTextBox.TabIndex = 0;
 
@@ -119,11 +119,11 @@ namespace ObneFen
             Controls.Add(okButton);
             Controls.Add(promptLabel);
             FormBorderStyle = FormBorderStyle.FixedSingle;
-            Name = StringTable.aaw(555742648);
+            Name = StringTable.Get(555742648);
             ShowIcon = false;
             ShowInTaskbar = false;
             StartPosition = FormStartPosition.CenterParent;
-            Text = StringTable.aaw(555732499);
+            Text = StringTable.Get(555732499);
             TopMost = true;
             ResumeLayout(false);
             PerformLayout();
@@ -147,11 +147,11 @@ namespace ObneFen
 
             // Customers whose lowercased name has a fixed prefix enter a fixed code instead,
             // compared after ToLower.
-            if (liz.Customer.ToLower().StartsWith(StringTable.aaw(555742405)))
+            if (liz.Customer.ToLower().StartsWith(StringTable.Get(555742405)))
             {
-                if (codeTextBox.Text.Equals(string.Empty) || !codeTextBox.Text.ToLower().Equals(StringTable.aaw(555742409)))
+                if (codeTextBox.Text.Equals(string.Empty) || !codeTextBox.Text.ToLower().Equals(StringTable.Get(555742409)))
                 {
-                    MessageBox.Show(StringTable.aaw(555742418));
+                    MessageBox.Show(StringTable.Get(555742418));
                     return;
                 }
                 OpenPasswordChangeForm();
@@ -167,14 +167,14 @@ namespace ObneFen
             }
             catch (Exception)
             {
-                MessageBox.Show(StringTable.aaw(555742474));
+                MessageBox.Show(StringTable.Get(555742474));
                 codeTextBox.Text = string.Empty;
                 return;
             }
 
             if (data == null)
             {
-                MessageBox.Show(StringTable.aaw(555742418));
+                MessageBox.Show(StringTable.Get(555742418));
                 codeTextBox.Text = string.Empty;
                 return;
             }
@@ -188,7 +188,7 @@ namespace ObneFen
                 return;
             }
 
-            MessageBox.Show(StringTable.aaw(555742548));
+            MessageBox.Show(StringTable.Get(555742548));
             codeTextBox.Text = string.Empty;
         }
 
