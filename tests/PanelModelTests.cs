@@ -9,7 +9,7 @@ public class GroupManagerTests
 {
 	static string[] Names(GroupManager gm)
 	{
-		return Array.ConvertAll(gm.GroupEntries, g => g.zm);
+		return Array.ConvertAll(gm.GroupEntries, g => g.Name);
 	}
 
 	static GroupManager WithComputers()
@@ -34,9 +34,9 @@ public class GroupManagerTests
 		GroupManager gm = new GroupManager();
 		Assert.True(gm.CreateGroup("Labor", Group.IsolationGroupName));
 		Assert.False(gm.CreateGroup("labor", string.Empty));
-		Groupconfig conf = gm.FindGroup("Labor").zo.conf;
+		Groupconfig conf = gm.FindGroup("Labor").Group.conf;
 		Assert.Equal(Groupconfig.massstorage.locked, conf.USBMode);
-		Assert.NotSame(gm.FindGroup(Group.IsolationGroupName).zo.conf, conf);
+		Assert.NotSame(gm.FindGroup(Group.IsolationGroupName).Group.conf, conf);
 	}
 
 	[Fact]
@@ -57,13 +57,13 @@ public class GroupManagerTests
 	public void MoveComputerKeepsCountsInStep()
 	{
 		GroupManager gm = WithComputers();
-		Assert.Equal(1, gm.FindGroup(Group.DefaultGroupName).zn);
-		Assert.Equal(1, gm.FindGroup("Buero").zn);
+		Assert.Equal(1, gm.FindGroup(Group.DefaultGroupName).ComputerCount);
+		Assert.Equal(1, gm.FindGroup("Buero").ComputerCount);
 		Assert.True(gm.MoveComputer("aa", "Buero"));
-		Assert.Equal(0, gm.FindGroup(Group.DefaultGroupName).zn);
-		Assert.Equal(2, gm.FindGroup("Buero").zn);
+		Assert.Equal(0, gm.FindGroup(Group.DefaultGroupName).ComputerCount);
+		Assert.Equal(2, gm.FindGroup("Buero").ComputerCount);
 		Assert.False(gm.MoveComputer("aa", "nope"));
-		Assert.Equal(2, gm.FindGroup("Buero").zn);
+		Assert.Equal(2, gm.FindGroup("Buero").ComputerCount);
 	}
 
 	[Fact]
@@ -73,7 +73,7 @@ public class GroupManagerTests
 		Assert.True(gm.RenameGroup("Buero", "Zentrale"));
 		Assert.Equal(new[] { Group.DefaultGroupName, Group.IsolationGroupName, "Zentrale" }, Names(gm));
 		Assert.Equal("Zentrale", gm.FindComputer("bb").GroupName);
-		Assert.Equal("Zentrale", gm.FindGroup("Zentrale").zo.groupname);
+		Assert.Equal("Zentrale", gm.FindGroup("Zentrale").Group.groupname);
 		Assert.False(gm.RenameGroup("Zentrale", Group.DefaultGroupName));
 	}
 
@@ -86,7 +86,7 @@ public class GroupManagerTests
 		Assert.True(gm.RemoveGroup("Buero"));
 		Assert.False(gm.GroupExists("Buero"));
 		Assert.Equal(Group.IsolationGroupName, gm.FindComputer("bb").GroupName);
-		Assert.Equal(1, gm.FindGroup(Group.IsolationGroupName).zn);
+		Assert.Equal(1, gm.FindGroup(Group.IsolationGroupName).ComputerCount);
 	}
 
 	[Fact]
@@ -99,7 +99,7 @@ public class GroupManagerTests
 		Assert.Null(gm.FindComputer("bb"));
 		Assert.True(gm.DetachComputer("aa"));
 		Assert.Empty(gm.ComputerEntries);
-		Assert.Equal(0, gm.FindGroup(Group.DefaultGroupName).zn);
+		Assert.Equal(0, gm.FindGroup(Group.DefaultGroupName).ComputerCount);
 	}
 
 	[Fact]
@@ -120,15 +120,15 @@ public class GroupManagerTests
 		Assert.True(gm.BeginGroupEdit(Group.DefaultGroupName));
 		Assert.False(gm.BeginGroupEdit(Group.IsolationGroupName));
 		gm.EditingConfig.EnableCDBlocking = true;
-		Assert.False(gm.FindGroup(Group.DefaultGroupName).zo.conf.EnableCDBlocking);
+		Assert.False(gm.FindGroup(Group.DefaultGroupName).Group.conf.EnableCDBlocking);
 		Assert.False(gm.CommitGroupEdit(Group.IsolationGroupName));
 		Assert.True(gm.CommitGroupEdit(string.Empty));
-		Assert.True(gm.FindGroup(Group.DefaultGroupName).zo.conf.EnableCDBlocking);
+		Assert.True(gm.FindGroup(Group.DefaultGroupName).Group.conf.EnableCDBlocking);
 
 		Assert.True(gm.BeginGroupEdit(Group.DefaultGroupName));
 		gm.EditingConfig.EnableCDBlocking = false;
 		Assert.True(gm.CancelGroupEdit(Group.DefaultGroupName));
-		Assert.True(gm.FindGroup(Group.DefaultGroupName).zo.conf.EnableCDBlocking);
+		Assert.True(gm.FindGroup(Group.DefaultGroupName).Group.conf.EnableCDBlocking);
 		Assert.Null(gm.EditingGroup);
 	}
 
@@ -145,7 +145,7 @@ public class GroupManagerTests
 		Assert.Equal(Names(gm), Names(other));
 		Assert.Equal("Buero", other.FindComputer("bb").GroupName);
 		Assert.Equal("pc-anna", other.FindComputer("aa").Computer.hostname);
-		Assert.Equal(1, other.FindGroup("Buero").zn);
+		Assert.Equal(1, other.FindGroup("Buero").ComputerCount);
 	}
 }
 

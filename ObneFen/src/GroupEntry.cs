@@ -2,21 +2,21 @@ using System;
 using Shared;
 
 /// <summary>
-/// The panel's row for one group: its name (zm), how many computers the panel holds in it (zn)
-/// and the Group with its settings (zo). Entries sort by name, compared with zq.
+/// The panel's row for one group: its name, how many computers the panel holds in it and the
+/// Group with its settings. Entries sort by name, compared with NameComparison.
 /// </summary>
 public sealed class GroupEntry : IComparable<GroupEntry>
 {
-	public static readonly StringComparison zq = StringComparison.CurrentCultureIgnoreCase;
-	public static readonly string zr = Group.DefaultGroupName;
-	public static readonly string zs = Group.IsolationGroupName;
+	public static readonly StringComparison NameComparison = StringComparison.CurrentCultureIgnoreCase;
+	public static readonly string DefaultGroupName = Shared.Group.DefaultGroupName;
+	public static readonly string IsolationGroupName = Shared.Group.IsolationGroupName;
 
-	public string zm;
-	public int zn;
-	public Shared.Group zo;
+	public string Name;
+	public int ComputerCount;
+	public Shared.Group Group;
 
 	public int CompareTo(GroupEntry other)
 	{
-		return string.Compare(zm, other.zm, zq);
+		return string.Compare(Name, other.Name, NameComparison);
 	}
 }

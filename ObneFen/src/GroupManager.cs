@@ -27,9 +27,9 @@ public sealed class GroupManager
 	public bool HasPendingChanges;
 	public GroupEntry EditingGroup;
 	public Shared.Groupconfig EditingConfig;
-	public StringComparison NameComparison = GroupEntry.zq;
-	public string DefaultGroupName = GroupEntry.zr;
-	public string UnassignedGroupName = GroupEntry.zs;
+	public StringComparison NameComparison = GroupEntry.NameComparison;
+	public string DefaultGroupName = GroupEntry.DefaultGroupName;
+	public string IsolationGroupName = GroupEntry.IsolationGroupName;
 
 	/// <summary>
 	/// Seeds the two built-in groups. IsConnected holds the result of creating the first one, which
@@ -45,7 +45,7 @@ public sealed class GroupManager
 		if (!IsConnected) {
 			IsConnected = CreateGroup(DefaultGroupName, string.Empty);
 			if (IsConnected) {
-				CreateGroup(UnassignedGroupName, string.Empty);
+				CreateGroup(IsolationGroupName, string.Empty);
 			}
 		}
 		HasPendingChanges = false;
@@ -61,10 +61,10 @@ public sealed class GroupManager
 			return false;
 		}
 		if (LoadConfig(config)) {
-			// A fetched config may lack the unassigned group. It is recreated so DetachComputer
+			// A fetched config may lack the isolation group. It is recreated so DetachComputer
 			// and RemoveGroup can move computers into it.
-			if (!GroupExists(UnassignedGroupName)) {
-				CreateGroup(UnassignedGroupName, string.Empty);
+			if (!GroupExists(IsolationGroupName)) {
+				CreateGroup(IsolationGroupName, string.Empty);
 			}
 			// State is committed only after loading succeeds, so a failed fetch leaves
 			// ServerAddress and ActiveConfig on the last good server.
@@ -141,8 +141,8 @@ public sealed class GroupManager
 
 			copy.conf = (Groupconfig)source.conf.Clone();
 			copy.groupname = source.groupname;
-			// The count starts at 0 because AddComputer below increments zn once for each computer
-			// it accepts.
+			// The count starts at 0 because AddComputer below increments ComputerCount once for each
+			// computer it accepts.
 			AddGroup(copy.groupname, copy, 0);
 
 			if (source.Computers == null)
@@ -189,13 +189,13 @@ public sealed class GroupManager
 			return config;
 		}
 
-		if (!config.Groups.Contains(entry.zm)) {
-			config.Groups.Add(new Group(entry.zm));
+		if (!config.Groups.Contains(entry.Name)) {
+			config.Groups.Add(new Group(entry.Name));
 		}
 
-		Group g = entry.zo;
+		Group g = entry.Group;
 
-		Group target = config.Groups.Find(entry.zm);
+		Group target = config.Groups.Find(entry.Name);
 
 		if (target == null) {
 			return config;
@@ -206,7 +206,7 @@ public sealed class GroupManager
 		// Membership comes from each entry's GroupName, not the Group's own Computers list. This
 		// is how moves and renames done in the panel reach the built config.
 		foreach (ComputerEntry computerEntry in ComputerEntries) {
-			if (string.Compare(computerEntry.GroupName, entry.zm, NameComparison) == 0) {
+			if (string.Compare(computerEntry.GroupName, entry.Name, NameComparison) == 0) {
 				AddComputerToGroup(computerEntry.Computer, target);
 			}
 		}
@@ -224,7 +224,7 @@ public sealed class GroupManager
     /// <summary>
     /// The key is the mac argument. It, computer.mac and computer.hostname must all be non-empty.
     /// Fails on a duplicate key or unknown group; otherwise grows the array by one and increments
-    /// zn, which RemoveComputer and MoveComputer decrement in step.
+    /// ComputerCount, which RemoveComputer and MoveComputer decrement in step.
     /// </summary>
     public bool AddComputer(string mac, Computer computer, string groupName, bool isManual, string note, string description)
     {
@@ -256,7 +256,7 @@ public sealed class GroupManager
 		new_Computers[j].Note = note;
 		new_Computers[j].Description = description;
 
-		group.zn++;
+		group.ComputerCount++;
 
 		ComputerEntries = new_Computers;
 		HasPendingChanges = true;
@@ -290,7 +290,7 @@ public sealed class GroupManager
 			}
 		}
 
-		group.zn--;
+		group.ComputerCount--;
 
 		ComputerEntries = new_Computers;
 		HasPendingChanges = true;
@@ -314,12 +314,12 @@ public sealed class GroupManager
 		}
 
 		// Computers in a built-in group are deleted outright. Elsewhere they fall back to the
-		// unassigned group, then to the default group.
-		if (group.zm == DefaultGroupName || group.zm == UnassignedGroupName) {
+		// isolation group, then to the default group.
+		if (group.Name == DefaultGroupName || group.Name == IsolationGroupName) {
 			return RemoveComputer(mac);
 		} else {
-			if (GroupExists(UnassignedGroupName)) {
-				return MoveComputer(mac, UnassignedGroupName);
+			if (GroupExists(IsolationGroupName)) {
+				return MoveComputer(mac, IsolationGroupName);
 			} else {
 				if (GroupExists(DefaultGroupName)) {
 					return MoveComputer(mac, DefaultGroupName);
@@ -439,8 +439,8 @@ public sealed class GroupManager
 
 		d.GroupName = groupName;
 
-		source.zn--;
-		target.zn++;
+		source.ComputerCount--;
+		target.ComputerCount++;
 
 		HasPendingChanges = true;
 
@@ -493,9 +493,9 @@ public sealed class GroupManager
 		}
 
 		GroupEntry entry = new GroupEntry();
-		entry.zm = name;
-		entry.zn = count;
-		entry.zo = group;
+		entry.Name = name;
+		entry.ComputerCount = count;
+		entry.Group = group;
 
 		bool inserted = false;
 
@@ -543,7 +543,7 @@ public sealed class GroupManager
 			if (i != null) {
 				// With a known template, the group starts from a deep copy of the template's conf.
 				// An unknown template is ignored.
-				g.conf = CloneGroupConfig(i.zo.conf);
+				g.conf = CloneGroupConfig(i.Group.conf);
 			}
 		}
 
@@ -553,7 +553,7 @@ public sealed class GroupManager
     {
 		for (int j = 0; j < GroupEntries.Length; j++) {
 			GroupEntry g = GroupEntries[j];
-			if (string.Compare(g.zm, name, NameComparison) == 0) {
+			if (string.Compare(g.Name, name, NameComparison) == 0) {
 				return g;
 			}
 		}
@@ -570,7 +570,7 @@ public sealed class GroupManager
 
 		try {
 			foreach (GroupEntry g in GroupEntries)
-				if (g.zm.IndexOf(prefix, NameComparison) == 0)
+				if (g.Name.IndexOf(prefix, NameComparison) == 0)
 					result.Add(g);
 		} catch (Exception) {
 			return null;
@@ -602,10 +602,10 @@ public sealed class GroupManager
 			return false;
 		}
 
-		group.zm = newName;
+		group.Name = newName;
 		// Both names change, because BuildConfig looks groups up by the entry name while the Group
 		// carries its own.
-		group.zo.groupname = newName;
+		group.Group.groupname = newName;
 
 		// A rename can move the entry's sort position. Re-sorting keeps AddGroup's ordered
 		// insertion correct.
@@ -629,19 +629,19 @@ public sealed class GroupManager
 
 		string d;
 		// Built-in groups cannot be removed.
-		if (string.Compare(DefaultGroupName, name, NameComparison) == 0 || string.Compare(UnassignedGroupName, name, NameComparison) == 0) {
+		if (string.Compare(DefaultGroupName, name, NameComparison) == 0 || string.Compare(IsolationGroupName, name, NameComparison) == 0) {
 			return false;
 		}
 		GroupEntry i = null;
-		if (GroupExists(UnassignedGroupName)) {
-			d = UnassignedGroupName;
+		if (GroupExists(IsolationGroupName)) {
+			d = IsolationGroupName;
 		} else {
 			d = DefaultGroupName;
 		}
 
 		int count = 0;
 		foreach (GroupEntry z in GroupEntries) {
-			if (string.Compare(z.zm, name, NameComparison) == 0) {
+			if (string.Compare(z.Name, name, NameComparison) == 0) {
 				i = z;
 			}
 			count++;
@@ -652,7 +652,7 @@ public sealed class GroupManager
 
 		// MoveComputer only rewrites GroupName and does not replace the array, so iterating it
 		// here is unaffected. Members move before the group is dropped, since MoveComputer needs
-		// the source group to decrement zn.
+		// the source group to decrement ComputerCount.
 		foreach (ComputerEntry h in ComputerEntries) {
 			if (string.Compare(h.GroupName, name, NameComparison) == 0) {
 				MoveComputer(h.Mac, d);
@@ -662,7 +662,7 @@ public sealed class GroupManager
 		GroupEntry[] new_Groups = new GroupEntry[GroupEntries.Length - 1];
 		count = 0;
 		foreach (GroupEntry entry in GroupEntries) {
-			if (string.Compare(entry.zm, i.zm, NameComparison) != 0) {
+			if (string.Compare(entry.Name, i.Name, NameComparison) != 0) {
 				new_Groups[count] = entry;
 				count++;
 			}
@@ -687,7 +687,7 @@ public sealed class GroupManager
 			return false;
 		}
 
-		EditingConfig = CloneGroupConfig(EditingGroup.zo.conf);
+		EditingConfig = CloneGroupConfig(EditingGroup.Group.conf);
 		if (EditingConfig == null) {
 			EditingGroup = null;
 			return false;
@@ -699,7 +699,7 @@ public sealed class GroupManager
     {
 		// An empty name matches the group being edited. Any other name must equal it ordinally,
 		// not via NameComparison.
-		if (EditingGroup == null || EditingConfig == null || (name != string.Empty && name != EditingGroup.zm)) {
+		if (EditingGroup == null || EditingConfig == null || (name != string.Empty && name != EditingGroup.Name)) {
 			return false;
 		}
 
@@ -710,11 +710,11 @@ public sealed class GroupManager
 	}
     public bool CommitGroupEdit(string name)
     {
-		if (EditingGroup == null || EditingConfig == null || (name != string.Empty && name != EditingGroup.zm)) {
+		if (EditingGroup == null || EditingConfig == null || (name != string.Empty && name != EditingGroup.Name)) {
 			return false;
 		}
 
-		EditingGroup.zo.conf = EditingConfig;
+		EditingGroup.Group.conf = EditingConfig;
 
 		EditingGroup = null;
 		EditingConfig = null;
