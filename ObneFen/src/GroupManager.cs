@@ -241,24 +241,24 @@ public sealed class GroupManager
 			return false;
 		}
 
-		ComputerEntry[] new_Computers = new ComputerEntry[ComputerEntries.Length + 1];
+		ComputerEntry[] newComputers = new ComputerEntry[ComputerEntries.Length + 1];
 		int j = 0;
-		foreach (ComputerEntry vb in ComputerEntries) {
-			new_Computers[j] = vb;
+		foreach (ComputerEntry existing in ComputerEntries) {
+			newComputers[j] = existing;
 			j++;
 		}
 
-		new_Computers[j] = new ComputerEntry();
-		new_Computers[j].Mac = mac;
-		new_Computers[j].Computer = computer;
-		new_Computers[j].GroupName = groupName;
-		new_Computers[j].IsManual = isManual;
-		new_Computers[j].Note = note;
-		new_Computers[j].Description = description;
+		newComputers[j] = new ComputerEntry();
+		newComputers[j].Mac = mac;
+		newComputers[j].Computer = computer;
+		newComputers[j].GroupName = groupName;
+		newComputers[j].IsManual = isManual;
+		newComputers[j].Note = note;
+		newComputers[j].Description = description;
 
 		group.ComputerCount++;
 
-		ComputerEntries = new_Computers;
+		ComputerEntries = newComputers;
 		HasPendingChanges = true;
 
 		return true;
@@ -269,30 +269,30 @@ public sealed class GroupManager
 			return false;
 		}
 
-		ComputerEntry i = FindComputer(mac);
-		if (i == null) {
+		ComputerEntry entry = FindComputer(mac);
+		if (entry == null) {
 			return false;
 		}
 
-		GroupEntry group = FindGroup(i.GroupName);
+		GroupEntry group = FindGroup(entry.GroupName);
 		if (group == null) {
 			return false;
 		}
 
 		// The found entry is in the array exactly once. Skipping it by reference therefore fills
 		// the Length-1 array exactly.
-		ComputerEntry[] new_Computers = new ComputerEntry[ComputerEntries.Length - 1];
-		int x = 0;
+		ComputerEntry[] newComputers = new ComputerEntry[ComputerEntries.Length - 1];
+		int index = 0;
 		foreach (ComputerEntry c in ComputerEntries) {
-			if (!object.ReferenceEquals(c, i)) {
-				new_Computers[x] = c;
-				x++;
+			if (!object.ReferenceEquals(c, entry)) {
+				newComputers[index] = c;
+				index++;
 			}
 		}
 
 		group.ComputerCount--;
 
-		ComputerEntries = new_Computers;
+		ComputerEntries = newComputers;
 		HasPendingChanges = true;
 
 		return true;
@@ -330,9 +330,9 @@ public sealed class GroupManager
 	}
     public ComputerEntry FindComputer(string mac)
     {
-		foreach (ComputerEntry d in ComputerEntries) {
-			if (string.Compare(d.Mac, mac, NameComparison) == 0) {
-				return d;
+		foreach (ComputerEntry entry in ComputerEntries) {
+			if (string.Compare(entry.Mac, mac, NameComparison) == 0) {
+				return entry;
 			}
 		}
 
@@ -357,8 +357,8 @@ public sealed class GroupManager
 		}
 
 		List<ComputerEntry> matches = new List<ComputerEntry>();
-		char[] g = { ' ' };
-		string[] words = text.Split(g, StringSplitOptions.RemoveEmptyEntries);
+		char[] separators = { ' ' };
+		string[] words = text.Split(separators, StringSplitOptions.RemoveEmptyEntries);
 		foreach (ComputerEntry entry in ComputerEntries) {
 			for (int j = 0; j < words.Length; j++) {
 				bool found = false;
@@ -417,17 +417,17 @@ public sealed class GroupManager
 			groupName = DefaultGroupName;
 		}
 
-		ComputerEntry d = FindComputer(mac);
-		if (d == null) {
+		ComputerEntry entry = FindComputer(mac);
+		if (entry == null) {
 			return false;
 		}
 		// Moving a computer into its current group succeeds without touching counts or the pending
 		// flag.
-		if (groupName.Equals(d.GroupName, NameComparison)) {
+		if (groupName.Equals(entry.GroupName, NameComparison)) {
 			return true;
 		}
 
-		GroupEntry source = FindGroup(d.GroupName);
+		GroupEntry source = FindGroup(entry.GroupName);
 		if (source == null) {
 			return false;
 		}
@@ -437,7 +437,7 @@ public sealed class GroupManager
 			return false;
 		}
 
-		d.GroupName = groupName;
+		entry.GroupName = groupName;
 
 		source.ComputerCount--;
 		target.ComputerCount++;
@@ -448,7 +448,7 @@ public sealed class GroupManager
 	}
     public bool AddOrUpdateComputer(string mac, string ip, string hostname, string note, string description)
     {
-		bool f = false;
+		bool result = false;
 
 		if (string.IsNullOrEmpty(mac) || string.IsNullOrEmpty(ip) || string.IsNullOrEmpty(hostname)) {
 			return false;
@@ -458,8 +458,8 @@ public sealed class GroupManager
 			note = string.Empty;
 		}
 
-		ComputerEntry d = FindComputer(mac);
-		if (d == null) {
+		ComputerEntry entry = FindComputer(mac);
+		if (entry == null) {
 			Computer c = new Computer();
 			c.ip = ip;
 			c.mac = mac;
@@ -467,17 +467,17 @@ public sealed class GroupManager
 
 			// A new computer from manual entry goes to the default group. An existing one keeps
 			// its group and has its fields overwritten.
-			f = AddComputer(mac, c, DefaultGroupName, true, note, description);
+			result = AddComputer(mac, c, DefaultGroupName, true, note, description);
 		} else {
-			d.IsManual = true;
-			d.Note = note;
-			d.Description = description;
-			d.Computer.ip = ip;
-			d.Computer.hostname = hostname;
-			f = true;
+			entry.IsManual = true;
+			entry.Note = note;
+			entry.Description = description;
+			entry.Computer.ip = ip;
+			entry.Computer.hostname = hostname;
+			result = true;
 		}
 
-		return f;
+		return result;
 	}
     public void ClearGroups()
     {
@@ -539,11 +539,11 @@ public sealed class GroupManager
 		Group g = new Group(name);
 
 		if (!string.IsNullOrEmpty(templateName)) {
-			GroupEntry i = FindGroup(templateName);
-			if (i != null) {
+			GroupEntry template = FindGroup(templateName);
+			if (template != null) {
 				// With a known template, the group starts from a deep copy of the template's conf.
 				// An unknown template is ignored.
-				g.conf = CloneGroupConfig(i.Group.conf);
+				g.conf = CloneGroupConfig(template.Group.conf);
 			}
 		}
 
@@ -627,47 +627,47 @@ public sealed class GroupManager
 			return false;
 		}
 
-		string d;
+		string fallbackGroupName;
 		// Built-in groups cannot be removed.
 		if (string.Compare(DefaultGroupName, name, NameComparison) == 0 || string.Compare(IsolationGroupName, name, NameComparison) == 0) {
 			return false;
 		}
-		GroupEntry i = null;
+		GroupEntry group = null;
 		if (GroupExists(IsolationGroupName)) {
-			d = IsolationGroupName;
+			fallbackGroupName = IsolationGroupName;
 		} else {
-			d = DefaultGroupName;
+			fallbackGroupName = DefaultGroupName;
 		}
 
 		int count = 0;
-		foreach (GroupEntry z in GroupEntries) {
-			if (string.Compare(z.Name, name, NameComparison) == 0) {
-				i = z;
+		foreach (GroupEntry existing in GroupEntries) {
+			if (string.Compare(existing.Name, name, NameComparison) == 0) {
+				group = existing;
 			}
 			count++;
 		}
-		if (i == null) {
+		if (group == null) {
 			return false;
 		}
 
 		// MoveComputer only rewrites GroupName and does not replace the array, so iterating it
 		// here is unaffected. Members move before the group is dropped, since MoveComputer needs
 		// the source group to decrement ComputerCount.
-		foreach (ComputerEntry h in ComputerEntries) {
-			if (string.Compare(h.GroupName, name, NameComparison) == 0) {
-				MoveComputer(h.Mac, d);
+		foreach (ComputerEntry computer in ComputerEntries) {
+			if (string.Compare(computer.GroupName, name, NameComparison) == 0) {
+				MoveComputer(computer.Mac, fallbackGroupName);
 			}
 		}
 
-		GroupEntry[] new_Groups = new GroupEntry[GroupEntries.Length - 1];
+		GroupEntry[] newGroups = new GroupEntry[GroupEntries.Length - 1];
 		count = 0;
 		foreach (GroupEntry entry in GroupEntries) {
-			if (string.Compare(entry.Name, i.Name, NameComparison) != 0) {
-				new_Groups[count] = entry;
+			if (string.Compare(entry.Name, group.Name, NameComparison) != 0) {
+				newGroups[count] = entry;
 				count++;
 			}
 		}
-		GroupEntries = new_Groups;
+		GroupEntries = newGroups;
 		HasPendingChanges = true;
 
 		return true;
@@ -743,39 +743,39 @@ public sealed class GroupManager
 	}
     public string[] GetIpExceptionStrings(Groupconfig config)
     {
-		List<IPRangeException> ij = config.getIPExceptions();
-		string[] d = new string[ij.Count];
+		List<IPRangeException> exceptions = config.getIPExceptions();
+		string[] strings = new string[exceptions.Count];
 		int i = 0;
-		foreach (IPRangeException j in ij)
-			d[i++] = FormatIp(j.Start);
-		return d;
+		foreach (IPRangeException exception in exceptions)
+			strings[i++] = FormatIp(exception.Start);
+		return strings;
 	}
     public string[] GetIpRangeExceptionStrings(Groupconfig config)
     {
-		List<IPRangeException> ij = config.getIPRangeExceptions();
-		string[] d = new string[ij.Count];
+		List<IPRangeException> exceptions = config.getIPRangeExceptions();
+		string[] strings = new string[exceptions.Count];
 		int i = 0;
-		foreach (IPRangeException j in ij)
-			d[i++] = FormatIp(j.Start) + StringTable.Get(555732598) + FormatIp(j.End);
-		return d;
+		foreach (IPRangeException exception in exceptions)
+			strings[i++] = FormatIp(exception.Start) + StringTable.Get(555732598) + FormatIp(exception.End);
+		return strings;
 	}
     public string[] GetPortExceptionStrings(Groupconfig config)
     {
-		List<PortRangeException> ij = config.getPortExceptions();
-		string[] d = new string[ij.Count];
+		List<PortRangeException> exceptions = config.getPortExceptions();
+		string[] strings = new string[exceptions.Count];
 		int i = 0;
-		foreach (PortRangeException j in ij)
-			d[i++] = j.Start.ToString();
-		return d;
+		foreach (PortRangeException exception in exceptions)
+			strings[i++] = exception.Start.ToString();
+		return strings;
 	}
     public string[] GetPortRangeExceptionStrings(Groupconfig config)
     {
-		List<PortRangeException> ij = config.getPortRangeExceptions();
-		string[] d = new string[ij.Count];
+		List<PortRangeException> exceptions = config.getPortRangeExceptions();
+		string[] strings = new string[exceptions.Count];
 		int i = 0;
-		foreach (PortRangeException j in ij)
-			d[i++] = j.Start.ToString() + StringTable.Get(555732598) + j.End.ToString();
-		return d;
+		foreach (PortRangeException exception in exceptions)
+			strings[i++] = exception.Start.ToString() + StringTable.Get(555732598) + exception.End.ToString();
+		return strings;
 	}
     /// <summary>
     /// bytes[3] is printed first, so on a little-endian machine the most significant byte leads.
@@ -812,7 +812,7 @@ public sealed class GroupManager
 			try {
 				// The connect is waited for at most 5000 ms. On timeout the throw lands in the
 				// inner catch, and finally still closes the socket.
-				IAsyncResult IAR = socket.BeginConnect(address, 9050, null, null);
+				IAsyncResult IAR = socket.BeginConnect(address, LicenseTools.ClPort, null, null);
 				bool success = IAR.AsyncWaitHandle.WaitOne(5000, true);
 				if (!success) {
 					throw (new ApplicationException(StringTable.Get(555732608)));
@@ -853,7 +853,7 @@ public sealed class GroupManager
 			Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 			client = new TcpClient();
 			try {
-				IAsyncResult IAR = socket.BeginConnect(address, 9050, null, null);
+				IAsyncResult IAR = socket.BeginConnect(address, LicenseTools.ClPort, null, null);
 				bool success = IAR.AsyncWaitHandle.WaitOne(5000, true);
 				if (!success) {
 					throw (new ApplicationException(StringTable.Get(555732608)));
