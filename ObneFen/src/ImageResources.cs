@@ -10,17 +10,17 @@ internal static class ImageResources
 		get { return Blank(); }
 	}
 
-	public static Image fk()
+	public static Image GetDialogBackdrop()
 	{
 		return Blank();
 	}
 
-	public static Image fh()
+	public static Image GetLicenseViewBackdrop()
 	{
 		return Blank();
 	}
 
-	public static Image fn()
+	public static Image GetLoginBackdrop()
 	{
 		return Blank();
 	}

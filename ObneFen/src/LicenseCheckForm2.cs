@@ -102,7 +102,7 @@ public sealed class LicenseCheckForm2 : Form
 		// Login
 		this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
 		this.AutoScaleMode = AutoScaleMode.Font;
-		this.BackgroundImage = (System.Drawing.Image)ImageResources.fn();
+		this.BackgroundImage = ImageResources.GetLoginBackdrop();
 		this.ClientSize = new System.Drawing.Size(283, 105);
 		this.ControlBox = false;
 		this.Controls.Add(this.passwordTextBox);

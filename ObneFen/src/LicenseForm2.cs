@@ -265,7 +265,7 @@ public sealed class LicenseForm2 : Form
         // 
         this.AutoScaleDimensions = new SizeF(6F, 13F);
         this.AutoScaleMode = AutoScaleMode.Font;
-        this.BackgroundImage = ImageResources.fh();
+        this.BackgroundImage = ImageResources.GetLicenseViewBackdrop();
         this.ClientSize = new Size(390, 352);
         this.Controls.Add(this.gbLizenz);
         this.Controls.Add(this.lb_ValidToString);

@@ -111,7 +111,7 @@ public sealed class SelectionForm : Form
 		});
 		this.AutoScaleDimensions = new SizeF(6F, 13F);
 		this.AutoScaleMode = AutoScaleMode.Font;
-		this.BackgroundImage = (Image)ImageResources.fk();
+		this.BackgroundImage = ImageResources.GetDialogBackdrop();
 		this.BackgroundImageLayout = ImageLayout.Stretch;
 		this.ClientSize = new Size(439, 171);
 		this.ControlBox = false;

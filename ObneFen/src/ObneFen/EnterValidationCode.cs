@@ -110,7 +110,7 @@ namespace ObneFen
 
             AutoScaleDimensions = new SizeF(6f, 13f);
             AutoScaleMode = AutoScaleMode.Font;
-            BackgroundImage = ImageResources.fk();
+            BackgroundImage = ImageResources.GetDialogBackdrop();
             BackgroundImageLayout = ImageLayout.Stretch;
             ClientSize = new Size(433, 99);
             ControlBox = false;
