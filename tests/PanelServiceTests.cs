@@ -122,7 +122,7 @@ public class PanelFormTests
 	[Fact]
 	public void LicenceViewWithoutLicenceShowsNoLicenceMessageOnSalmon()
 	{
-		using (LicenseForm2 form = new LicenseForm2())
+		using (LicenseViewForm form = new LicenseViewForm())
 		{
 			form.SetLicenseData(new LicenseManager());
 			form.Show();

@@ -47,9 +47,9 @@ namespace ObneFen
                 licenseManager.LicenseDate = licenseForm.GetLicenseFileTime();
             }
 
-            LicenseForm2 licenseForm2 = new LicenseForm2();
-            licenseForm2.SetLicenseData(licenseManager);
-            Application.Run(licenseForm2);
+            LicenseViewForm licenseViewForm = new LicenseViewForm();
+            licenseViewForm.SetLicenseData(licenseManager);
+            Application.Run(licenseViewForm);
         }
     }
 }

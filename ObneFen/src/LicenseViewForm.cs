@@ -7,7 +7,7 @@ using Shared;
 /// <summary>
 /// Displays the licence held by a LicenseManager, with an update request and status messages.
 /// </summary>
-public sealed class LicenseForm2 : Form
+public sealed class LicenseViewForm : Form
 {
     private IContainer components;
     private Button btnClose;
@@ -16,10 +16,10 @@ public sealed class LicenseForm2 : Form
     private Label lbCustomer;
     private Label lbl_Note;
     private Label lb_Note;
-    private Label lbZus;
-    private Label lb_Zus;
-    private Label lb_Ip;
-    private Label lb_ValidToString;
+    private Label lbCode;
+    private Label lbMaxUser;
+    private Label lbExpireDate;
+    private Label lbLicenseDate;
     private Label lbl_ValidTo;
     private TextBox tbMessages;
     private Label lb_Customer;
@@ -30,22 +30,22 @@ public sealed class LicenseForm2 : Form
     /// Load and the refresh button use whichever manager is set at that moment, so SetLicenseData
     /// must be called before the form loads.
     /// </summary>
-    private LicenseManager _remoteDisplayWindowsFormHelper;
+    private LicenseManager licenseManager;
 
 
-    public LicenseForm2()
+    public LicenseViewForm()
     {
         InitializeComponent();
-        _remoteDisplayWindowsFormHelper = new LicenseManager();
+        licenseManager = new LicenseManager();
     }
 
     public LicenseManager GetLicenseData()
     {
-        return _remoteDisplayWindowsFormHelper;
+        return licenseManager;
     }
-    public void SetLicenseData(LicenseManager a)
+    public void SetLicenseData(LicenseManager manager)
     {
-        _remoteDisplayWindowsFormHelper = a;
+        licenseManager = manager;
     }
 
     protected override void Dispose(bool disposing)
@@ -63,19 +63,19 @@ public sealed class LicenseForm2 : Form
     #region Windows Form Designer generated code
     private void InitializeComponent()
     {
-        ComponentResourceManager resources = new ComponentResourceManager(typeof(LicenseForm2));
+        ComponentResourceManager resources = new ComponentResourceManager(typeof(LicenseViewForm));
         this.btnClose = new Button();
         this.btnRefresh = new Button();
         this.label11 = new Label();
         this.lbl_Note = new Label();
         this.lb_Note = new Label();
-        this.lbZus = new Label();
-        this.lb_Zus = new Label();
-        this.lb_Ip = new Label();
+        this.lbCode = new Label();
+        this.lbMaxUser = new Label();
+        this.lbExpireDate = new Label();
         this.lbl_ValidTo = new Label();
         this.tbMessages = new TextBox();
         this.lb_Customer = new Label();
-        this.lb_ValidToString = new Label();
+        this.lbLicenseDate = new Label();
         this.lbCustomer = new Label();
         this.gbLizenz = new GroupBox();
         this.tableLayoutPanel = new System.Windows.Forms.TableLayoutPanel();
@@ -134,35 +134,35 @@ public sealed class LicenseForm2 : Form
         this.lb_Note.TabIndex = 4;
         this.lb_Note.Text = StringTable.Get(555715875);
         // 
-        // lbZus
+        // lbCode
         // 
-        this.lbZus.AutoSize = true;
-        this.lbZus.BackColor = Color.Transparent;
-        this.lbZus.Location = new Point(119, 20);
-        this.lbZus.Name = StringTable.Get(555715896);
-        this.lbZus.Size = new Size(13, 13);
-        this.lbZus.TabIndex = 5;
-        this.lbZus.Text = StringTable.Get(555715913);
+        this.lbCode.AutoSize = true;
+        this.lbCode.BackColor = Color.Transparent;
+        this.lbCode.Location = new Point(119, 20);
+        this.lbCode.Name = StringTable.Get(555715896);
+        this.lbCode.Size = new Size(13, 13);
+        this.lbCode.TabIndex = 5;
+        this.lbCode.Text = StringTable.Get(555715913);
         // 
-        // lb_Zus
+        // lbMaxUser
         // 
-        this.lb_Zus.AutoSize = true;
-        this.lb_Zus.BackColor = Color.Transparent;
-        this.lb_Zus.Location = new Point(119, 40);
-        this.lb_Zus.Name = StringTable.Get(555715921);
-        this.lb_Zus.Size = new Size(13, 13);
-        this.lb_Zus.TabIndex = 6;
-        this.lb_Zus.Text = StringTable.Get(555715913);
+        this.lbMaxUser.AutoSize = true;
+        this.lbMaxUser.BackColor = Color.Transparent;
+        this.lbMaxUser.Location = new Point(119, 40);
+        this.lbMaxUser.Name = StringTable.Get(555715921);
+        this.lbMaxUser.Size = new Size(13, 13);
+        this.lbMaxUser.TabIndex = 6;
+        this.lbMaxUser.Text = StringTable.Get(555715913);
         // 
-        // lb_Ip
+        // lbExpireDate
         // 
-        this.lb_Ip.AutoSize = true;
-        this.lb_Ip.BackColor = Color.Transparent;
-        this.lb_Ip.Location = new Point(119, 60);
-        this.lb_Ip.Name = StringTable.Get(555715943);
-        this.lb_Ip.Size = new Size(10, 13);
-        this.lb_Ip.TabIndex = 7;
-        this.lb_Ip.Text = StringTable.Get(555715682);
+        this.lbExpireDate.AutoSize = true;
+        this.lbExpireDate.BackColor = Color.Transparent;
+        this.lbExpireDate.Location = new Point(119, 60);
+        this.lbExpireDate.Name = StringTable.Get(555715943);
+        this.lbExpireDate.Size = new Size(10, 13);
+        this.lbExpireDate.TabIndex = 7;
+        this.lbExpireDate.Text = StringTable.Get(555715682);
         // 
         // lbl_ValidTo
         // 
@@ -194,15 +194,15 @@ public sealed class LicenseForm2 : Form
         this.lb_Customer.TabIndex = 12;
         this.lb_Customer.Text = StringTable.Get(555715682);
         // 
-        // lb_ValidToString
+        // lbLicenseDate
         // 
-        this.lb_ValidToString.AutoSize = true;
-        this.lb_ValidToString.BackColor = Color.Transparent;
-        this.lb_ValidToString.Location = new Point(152, 211);
-        this.lb_ValidToString.Name = StringTable.Get(555716037);
-        this.lb_ValidToString.Size = new Size(10, 13);
-        this.lb_ValidToString.TabIndex = 14;
-        this.lb_ValidToString.Text = StringTable.Get(555715682);
+        this.lbLicenseDate.AutoSize = true;
+        this.lbLicenseDate.BackColor = Color.Transparent;
+        this.lbLicenseDate.Location = new Point(152, 211);
+        this.lbLicenseDate.Name = StringTable.Get(555716037);
+        this.lbLicenseDate.Size = new Size(10, 13);
+        this.lbLicenseDate.TabIndex = 14;
+        this.lbLicenseDate.Text = StringTable.Get(555715682);
         // 
         // lbCustomer
         // 
@@ -236,9 +236,9 @@ public sealed class LicenseForm2 : Form
         this.tableLayoutPanel.Controls.Add(this.lbl_Note, 1, 2);
         this.tableLayoutPanel.Controls.Add(this.lb_Customer, 2, 0);
         this.tableLayoutPanel.Controls.Add(this.lb_Note, 1, 3);
-        this.tableLayoutPanel.Controls.Add(this.lb_Ip, 2, 3);
-        this.tableLayoutPanel.Controls.Add(this.lbZus, 2, 1);
-        this.tableLayoutPanel.Controls.Add(this.lb_Zus, 2, 2);
+        this.tableLayoutPanel.Controls.Add(this.lbExpireDate, 2, 3);
+        this.tableLayoutPanel.Controls.Add(this.lbCode, 2, 1);
+        this.tableLayoutPanel.Controls.Add(this.lbMaxUser, 2, 2);
         this.tableLayoutPanel.Dock = System.Windows.Forms.DockStyle.Top;
         this.tableLayoutPanel.Location = new Point(3, 16);
         this.tableLayoutPanel.Name = StringTable.Get(555745011);
@@ -261,14 +261,14 @@ public sealed class LicenseForm2 : Form
         this.label1.TabIndex = 11;
         this.label1.Text = StringTable.Get(555715139);
         // 
-        // LicenseForm2
+        // LicenseViewForm
         // 
         this.AutoScaleDimensions = new SizeF(6F, 13F);
         this.AutoScaleMode = AutoScaleMode.Font;
         this.BackgroundImage = ImageResources.GetLicenseViewBackdrop();
         this.ClientSize = new Size(390, 352);
         this.Controls.Add(this.gbLizenz);
-        this.Controls.Add(this.lb_ValidToString);
+        this.Controls.Add(this.lbLicenseDate);
         this.Controls.Add(this.lbCustomer);
         this.Controls.Add(this.tbMessages);
         this.Controls.Add(this.lbl_ValidTo);
@@ -282,8 +282,8 @@ public sealed class LicenseForm2 : Form
         this.Name = StringTable.Get(555715161);
         this.SizeGripStyle = SizeGripStyle.Hide;
         this.Text = StringTable.Get(555715176);
-        this.FormClosing += new FormClosingEventHandler(this.CustomerPanelMainForm_FormClosing);
-        this.Load += new EventHandler(this.CustomerPanelMainForm_Load);
+        this.FormClosing += new FormClosingEventHandler(this.LicenseViewForm_FormClosing);
+        this.Load += new EventHandler(this.LicenseViewForm_Load);
         this.gbLizenz.ResumeLayout(false);
         this.tableLayoutPanel.ResumeLayout(false);
         this.tableLayoutPanel.PerformLayout();
@@ -293,13 +293,13 @@ public sealed class LicenseForm2 : Form
     #endregion
 
     private static TraceLog log = TraceLog.getLogger(StringTable.Get(555715710), StringTable.Get(555732499));
-    private void CustomerPanelMainForm_Load(object sender, EventArgs e)
+    private void LicenseViewForm_Load(object sender, EventArgs e)
     {
         GetLicenseData().Load();
         RefreshLicenseView();
     }
 
-    private void CustomerPanelMainForm_FormClosing(object sender, FormClosingEventArgs e)
+    private void LicenseViewForm_FormClosing(object sender, FormClosingEventArgs e)
     {
     }
     private void btnClose_Click(object sender, EventArgs e)
@@ -321,10 +321,10 @@ public sealed class LicenseForm2 : Form
     {
         // Every field is cleared first so that a missing licence or customer leaves no value from
         // an earlier refresh.
-        UpdateControl(lbZus, StringTable.Get(555715682), lbZus.BackColor, lbZus.ForeColor);
-        UpdateControl(lb_Zus, StringTable.Get(555715682), lb_Zus.BackColor, lb_Zus.ForeColor);
-        UpdateControl(lb_Ip, StringTable.Get(555715682), lb_Ip.BackColor, lb_Ip.ForeColor);
-        UpdateControl(lb_ValidToString, StringTable.Get(555715682), lb_ValidToString.BackColor, lb_ValidToString.ForeColor);
+        UpdateControl(lbCode, StringTable.Get(555715682), lbCode.BackColor, lbCode.ForeColor);
+        UpdateControl(lbMaxUser, StringTable.Get(555715682), lbMaxUser.BackColor, lbMaxUser.ForeColor);
+        UpdateControl(lbExpireDate, StringTable.Get(555715682), lbExpireDate.BackColor, lbExpireDate.ForeColor);
+        UpdateControl(lbLicenseDate, StringTable.Get(555715682), lbLicenseDate.BackColor, lbLicenseDate.ForeColor);
         UpdateControl(lb_Customer, string.Empty, lb_Customer.BackColor, lb_Customer.ForeColor);
         UpdateControl(label1, string.Empty, label1.BackColor, label1.ForeColor);
 
@@ -340,10 +340,10 @@ public sealed class LicenseForm2 : Form
                 UpdateControl(lb_Customer, GetLicenseData().License.Customer, lb_Customer.BackColor, lb_Customer.ForeColor);
                 UpdateControl(label1, StringTable.Get(555715139), label1.BackColor, label1.ForeColor);
             }
-            UpdateControl(lbZus, GetLicenseData().License.code, lbZus.BackColor, lbZus.ForeColor);
-            UpdateControl(lb_Zus, GetLicenseData().License.MaxUser.ToString(), lb_Zus.BackColor, lb_Zus.ForeColor);
-            UpdateControl(lb_Ip, GetLicenseData().License.ExpireDate.ToString(), lb_Ip.BackColor, lb_Ip.ForeColor);
-            UpdateControl(lb_ValidToString, GetLicenseData().LicenseDate.ToString(), lb_ValidToString.BackColor, lb_ValidToString.ForeColor);
+            UpdateControl(lbCode, GetLicenseData().License.code, lbCode.BackColor, lbCode.ForeColor);
+            UpdateControl(lbMaxUser, GetLicenseData().License.MaxUser.ToString(), lbMaxUser.BackColor, lbMaxUser.ForeColor);
+            UpdateControl(lbExpireDate, GetLicenseData().License.ExpireDate.ToString(), lbExpireDate.BackColor, lbExpireDate.ForeColor);
+            UpdateControl(lbLicenseDate, GetLicenseData().LicenseDate.ToString(), lbLicenseDate.BackColor, lbLicenseDate.ForeColor);
             UpdateControl(tbMessages, string.Empty, tbMessages.BackColor, tbMessages.ForeColor);
 
             GetLicenseData().ShowStatus(tbMessages, GetLicenseData().BuildMessages(GetLicenseData().License));

@@ -8,9 +8,9 @@ using Shared;
 using System.Security.Cryptography;
 
 
-public sealed class LicenseCheckForm2 : Form
+public sealed class LoginForm : Form
 {
-	public LicenseCheckForm2()
+	public LoginForm()
 	{
 		InitializeComponent();
 		this.licenseManager = new LicenseManager();
