@@ -193,7 +193,8 @@ public class MessageServerTests
 		}
 		finally { server.Stop(); }
 		// With no server there, the request gives up instead of waiting for one.
-		Assert.True(Task.Run(() => BeldetroDrvReq.DriverRequestNonce(address, DriverMessageTests.Keys())).Wait(10000));
+		string unserved = "PIPE:BeldetroTest" + Guid.NewGuid().ToString("N");
+		Assert.True(Task.Run(() => BeldetroDrvReq.DriverRequestNonce(unserved, DriverMessageTests.Keys())).Wait(10000));
 	}
 
 	[Fact]
