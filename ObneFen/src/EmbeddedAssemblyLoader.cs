@@ -40,20 +40,20 @@ internal static class EmbeddedAssemblyLoader
         string shortName = reqName.ToFullName(false);
         // Table entries hold the Base64 of the UTF-8 name and are compared ordinally, so they must
         // be built with exactly this encoding.
-        string fullName = Convert.ToBase64String(Encoding.UTF8.GetBytes(shortName));
+        string encodedName = Convert.ToBase64String(Encoding.UTF8.GetBytes(shortName));
         // The list is read in triples: encoded name, resource id, encoded file name. Its length
         // must be a multiple of three because i + 1 and i + 2 are read.
         string[] list = StringTable.Get(555713267).Split(new char[] { ',' });
 
-        bool comp = false;
-        bool deflate = false;
-        bool trash = false;
+        bool decrypt = false;
+        bool inflate = false;
+        bool loadFromFile = false;
 
         string rid = null;
         string altName = null;
         for (int i = 0; i < list.Length; i += 3)
         {
-            if (list[i].Equals(fullName, StringComparison.Ordinal))
+            if (list[i].Equals(encodedName, StringComparison.Ordinal))
             {
                 rid = list[i + 1];
                 altName = list[i + 2];
@@ -65,9 +65,9 @@ internal static class EmbeddedAssemblyLoader
                 {
                     string flags = rid.Substring(0, index);
                     rid = rid.Substring(index + 1);
-                    comp = flags.IndexOf('a') != -1;
-                    deflate = flags.IndexOf('b') != -1;
-                    trash = flags.IndexOf('c') != -1;
+                    decrypt = flags.IndexOf('a') != -1;
+                    inflate = flags.IndexOf('b') != -1;
+                    loadFromFile = flags.IndexOf('c') != -1;
                 }
                 break;
             }
@@ -78,13 +78,13 @@ internal static class EmbeddedAssemblyLoader
             return null;
         }
 
-        Dictionary<string, Assembly> dic = AssemblyCache.Cache;
+        Dictionary<string, Assembly> cache = AssemblyCache.Cache;
         // The lock makes concurrent resolves read and load each resource only once. A null result
         // is cached too, so a failed load is not retried.
-        lock (dic)
+        lock (cache)
         {
             Assembly asm;
-            if (!dic.TryGetValue(rid, out asm))
+            if (!cache.TryGetValue(rid, out asm))
             {
                 Stream data = Assembly.GetExecutingAssembly().GetManifestResourceStream(rid);
                 if (data == null)
@@ -97,11 +97,11 @@ internal static class EmbeddedAssemblyLoader
                 data.Dispose();
                 // Decryption must run before inflation. Swapping these two steps would feed
                 // ciphertext to the deflate reader.
-                if (comp)
+                if (decrypt)
                 {
-                    asmData = Decompress(asmData);
+                    asmData = Decrypt(asmData);
                 }
-                if (deflate)
+                if (inflate)
                 {
                     asmData = Inflate(asmData);
                 }
@@ -111,7 +111,7 @@ internal static class EmbeddedAssemblyLoader
 
                 // The assembly is first loaded from memory. A load or image-format error falls
                 // back to writing it to disk.
-                if (!trash)
+                if (!loadFromFile)
                 {
                     try
                     {
@@ -119,14 +119,14 @@ internal static class EmbeddedAssemblyLoader
                     }
                     catch (FileLoadException)
                     {
-                        trash = true;
+                        loadFromFile = true;
                     }
                     catch (BadImageFormatException)
                     {
-                        trash = true;
+                        loadFromFile = true;
                     }
                 }
-                if (trash)
+                if (loadFromFile)
                 {
                     try
                     {
@@ -157,7 +157,7 @@ internal static class EmbeddedAssemblyLoader
                     {
                     }
                 }
-                dic.Add(rid, asm);
+                cache.Add(rid, asm);
             }
             return asm;
         }
@@ -250,20 +250,20 @@ internal static class EmbeddedAssemblyLoader
     /// </summary>
     static byte[] Inflate(byte[] a)
     {
-        int num = ReadInt32(a, 0);
-        if (num != -1686991929)
+        int marker = ReadInt32(a, 0);
+        if (marker != -1686991929)
         {
             throw new Exception();
         }
-        int num2 = ReadInt32(a, 4);
+        int length = ReadInt32(a, 4);
         Stream stream = new MemoryStream(a, false);
         stream.Position = 8L;
         stream = new DeflateStream(stream, CompressionMode.Decompress);
-        a = new byte[num2];
+        a = new byte[length];
         // A deflate read may return fewer bytes than asked for, so it is repeated until the
         // whole output is in.
         int read = 0, n;
-        while (read < num2 && (n = stream.Read(a, read, num2 - read)) > 0)
+        while (read < length && (n = stream.Read(a, read, length - read)) > 0)
         {
             read += n;
         }
@@ -318,10 +318,10 @@ internal static class EmbeddedAssemblyLoader
 
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    static byte[] Decompress(byte[] a)
+    static byte[] Decrypt(byte[] a)
     {
-        string rid = StringTable.Get(555713403);
-        byte[] key = Convert.FromBase64String(rid);
+        string encodedKey = StringTable.Get(555713403);
+        byte[] key = Convert.FromBase64String(encodedKey);
         Verifier.ek(key);
         Rc4Generator rc4 = new Rc4Generator(key);
         int len = a.Length;
