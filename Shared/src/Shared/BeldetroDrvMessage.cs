@@ -251,7 +251,6 @@ namespace Shared
             {
                 byte[] signature = buildSignature(kf,
                         serialBytes, data_offset, serialBytes.Length - data_offset);
-                int tmpSigLen = signature.Length;
                 Array.Copy(signature, 0, serialBytes, data_offset + off_sig, SigLen);
             }
 
@@ -344,7 +343,6 @@ namespace Shared
 
                 byte[] signature = buildSignature(kf,
                          data, data_offset, PldLen);
-                int tmpSigLen = signature.Length;
 
                 if (!ByteArrayCompare(sig, signature))
                     throw new ApplicationException("<CryptMsg> Wrong signature!");
@@ -544,7 +542,7 @@ namespace Shared
             if (conf == null)
                 throw new ApplicationException("NULL <Config>!");
 
-            NetMode = (byte)(conf.sl ? 1 : 0);
+            NetMode = (byte)(conf.EnableNetworkEncryption ? 1 : 0);
             lenIp = (ushort)conf.ips.Length;
             lenIpRange = (ushort)conf.ipra.Length;
             lenPort = (ushort)conf.ports.Length;
@@ -682,7 +680,7 @@ namespace Shared
                     "<Config> too big: too many IPs, Ports, or Ranges!");
 
             Config = new Groupconfig();
-            Config.sl = (NetMode == 1 ? true : false);
+            Config.EnableNetworkEncryption = (NetMode == 1 ? true : false);
 
             int rl, rh;
             if (lenIp > 0)
@@ -711,9 +709,9 @@ namespace Shared
             if (lenPortRange > 0)
                 for (int i = 0; i < lenPortRange; i++)
                 {
-                    rl = (int)BitConverter.ToUInt16(data, offset);
+                    rl = BitConverter.ToUInt16(data, offset);
                     offset += 2;
-                    rh = (int)BitConverter.ToUInt16(data, offset);
+                    rh = BitConverter.ToUInt16(data, offset);
                     offset += 2;
                     Config.AddIPException(new PortRangeException(rl, rh));
                 }

@@ -310,7 +310,7 @@ namespace Shared
                 return;
             }
 
-            Active = (byte)data[offs++];
+            Active = data[offs++];
             Code = BitConverter.ToInt32(data, offs);
             offs += 4;
 
@@ -772,7 +772,7 @@ namespace Shared
 
             switch (alg)
             {
-                case (int)(1): // 2 dimensional scan pattern
+                case 1: // 2 dimensional scan pattern
 
                     for (j = 0; j < size; j++)
                     {
@@ -782,7 +782,7 @@ namespace Shared
                     }
 
                     break;
-                case (int)(0): // call default action
+                case 0: // call default action
                 default:
                 // linear memory copy without any transforms
                 {

@@ -127,8 +127,6 @@ namespace Shared
 					connected = true;
 					
 					while (keepServing && connected && nns.IsConnected) {
-						BeldetroDrvMessage cmsg = new BeldetroDrvMessage();
-						
 						try {
 							Array.Clear(buffer, 0, buffer.Length);
 							len = nns.Read(buffer, 0, buffer.Length);
@@ -141,12 +139,12 @@ namespace Shared
 								continue;
 							}
 							
-							BeldetroDrvCryptMsg ga = new BeldetroDrvCryptMsg(Keys,requestBytes);
-							if (ga == null) {
+							BeldetroDrvCryptMsg request = new BeldetroDrvCryptMsg(Keys,requestBytes);
+							if (request == null) {
 								connected = false;
 								break;
 							}
-							if (handleCMessage( nns, ga, NonceData, Keys )) {
+							if (handleCMessage( nns, request, NonceData, Keys )) {
 								// new nonce
 								RandomFactory.getInstance().NextBytes(NonceData);
 							}
@@ -200,8 +198,6 @@ namespace Shared
 					connected = true;
 					
 					while (keepServing && connected != false) {
-						BeldetroDrvMessage cmsg = new BeldetroDrvMessage();
-						
 						try {
 							Array.Clear(buffer, 0, buffer.Length);
 							len = nns.Read(buffer, 0, buffer.Length);
@@ -214,12 +210,12 @@ namespace Shared
 								continue;
 							}
 							
-							BeldetroDrvCryptMsg ga = new BeldetroDrvCryptMsg(Keys,requestBytes);
-							if (ga == null) {
+							BeldetroDrvCryptMsg request = new BeldetroDrvCryptMsg(Keys,requestBytes);
+							if (request == null) {
 								connected = false;
 								break;
 							}
-							if (handleCMessage( nns, ga, NonceData, Keys )) {
+							if (handleCMessage( nns, request, NonceData, Keys )) {
 								// new nonce
 								RandomFactory.getInstance().NextBytes(NonceData);
 							}
