@@ -10,9 +10,9 @@ namespace BelraDex
             // Set up the directory that the Beldetro Installer is installed in:
             String rootDir = System.Environment.GetEnvironmentVariable("ProgramFiles") + "\\MELRETOR\\Beldetro Lateo\\";
 
-            String unloadBat = (String)rootDir + "unload.bat";
+            String unloadBat = rootDir + "unload.bat";
             String shell = System.Environment.GetEnvironmentVariable("ComSpec");
-            String uninstallBat = (String)rootDir + "uninstall.bat";
+            String uninstallBat = rootDir + "uninstall.bat";
 
             // Each driver has its own try block, so a missing key or a denied write skips only
             // that driver. OpenSubKey returns null for an absent key, and the resulting exception

@@ -282,7 +282,7 @@ public sealed class AddressFilterForm : System.Windows.Forms.Form //a simple pop
 			byte[] TmpRealIP = IPAddress.Parse(txtIPFrom.Text).GetAddressBytes();
 			if(BitConverter.IsLittleEndian)
 			{Array.Reverse(TmpRealIP);}
-			long RealFirstIP = (long) BitConverter.ToUInt32(TmpRealIP, 0);
+			long RealFirstIP = BitConverter.ToUInt32(TmpRealIP, 0);
 			// -1 marks "no second address"; a real address read this way is never negative.
 			long RealSecondIP = -1;
 			if(txtIPTo.Text != "")
@@ -290,7 +290,7 @@ public sealed class AddressFilterForm : System.Windows.Forms.Form //a simple pop
 				TmpRealIP = IPAddress.Parse(txtIPTo.Text).GetAddressBytes();
 				if(BitConverter.IsLittleEndian)
 				{Array.Reverse(TmpRealIP);}
-				RealSecondIP = (long) BitConverter.ToUInt32(TmpRealIP, 0);
+				RealSecondIP = BitConverter.ToUInt32(TmpRealIP, 0);
 			}
 
 			if(txtIPTo.Text == "")
@@ -410,7 +410,6 @@ public sealed class AddressFilterForm : System.Windows.Forms.Form //a simple pop
 		byte[] TmpRealIP = IPAddress.Parse(IP).GetAddressBytes();
 		if(BitConverter.IsLittleEndian)
 		{Array.Reverse(TmpRealIP);}
-		long RealIP = (long) BitConverter.ToInt32(TmpRealIP, 0);
-		return RealIP;
+		return BitConverter.ToInt32(TmpRealIP, 0);
 	}
 }

@@ -93,8 +93,7 @@ public sealed partial class MinifilterController
 	{
 		MinifilterController.FilterVolumeType result = default(MinifilterController.FilterVolumeType);
 		string fileName = "\\\\.\\" + szVolumeName;
-		uint deviceHandle;
-		uint handle = deviceHandle = MinifilterController.CreateFile(fileName, 0u, 3u, 0, 3u, 0u, 0);
+		uint deviceHandle = MinifilterController.CreateFile(fileName, 0u, 3u, 0, 3u, 0u, 0);
 		if (deviceHandle != 4294967295u)
 		{
 			MinifilterController.QueryRequest request = default(MinifilterController.QueryRequest);
@@ -102,13 +101,13 @@ public sealed partial class MinifilterController
 			request.RequestType = default(MinifilterController.RequestKind);
 			request.RequestFlags = default(MinifilterController.RequestFlag);
 			IntPtr intPtr = Marshal.AllocHGlobal(1000);
-			int flag = MinifilterController.DeviceIoControl(handle, 2954240u, ref request, Marshal.SizeOf(request), intPtr, 1000, ref num, 0);
+			int flag = MinifilterController.DeviceIoControl(deviceHandle, 2954240u, ref request, Marshal.SizeOf(request), intPtr, 1000, ref num, 0);
 			if (flag != 0)
 			{
 				result = ((MinifilterController.VolumeInfoBuffer)Marshal.PtrToStructure(intPtr, typeof(MinifilterController.VolumeInfoBuffer))).VolumeType;
 			}
 			Marshal.FreeHGlobal(intPtr);
-			MinifilterController.CloseHandle(handle);
+			MinifilterController.CloseHandle(deviceHandle);
 		}
 		return result;
 	}

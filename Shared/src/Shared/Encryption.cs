@@ -40,9 +40,7 @@ namespace Shared
             cs.Write(clearData, offset, clearData.Length - offset);
             cs.Close();
 
-            byte[] encryptedData = ms.ToArray();
-
-            return encryptedData;
+            return ms.ToArray();
         }
 
         // --------------------------------
@@ -176,9 +174,7 @@ namespace Shared
             byte[] buffer = ms.ToArray();
 
             // encrypt into encrypted string
-            String str = EncryptData(buffer, password, salting);
-
-            return str;
+            return EncryptData(buffer, password, salting);
         }
 
         public Object DecryptObjectString(String txt, String password, bool salting = false)
@@ -189,9 +185,7 @@ namespace Shared
 
             // deserialize Object from byte[] stream
             MemoryStream ms = new MemoryStream(buffer);
-            Object o = formatter.Deserialize(ms);
-
-            return o;
+            return formatter.Deserialize(ms);
         }
 
         // class variables

@@ -47,8 +47,7 @@ namespace Shared
 
 		public VolleConfig Clone()
 		{
-			VolleConfig volleConfig = new VolleConfig(this);
-			return volleConfig;
+			return new VolleConfig(this);
 		}
 
 		public override string ToString()

@@ -39,8 +39,7 @@ namespace Shared
 		//Deep copy clone this machine
 		public object Clone()
 		{
-			Computer c = new Computer(this);
-			return c;
+			return new Computer(this);
 		}
 
 		//For usage in InstrumentedList

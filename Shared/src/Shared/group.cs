@@ -57,8 +57,7 @@ namespace Shared
 
 		public object Clone()
 		{
-			Group group = new Group(this);
-			return group;
+			return new Group(this);
 		}
 
 		//For usage in InstrumentedList
