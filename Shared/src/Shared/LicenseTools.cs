@@ -52,7 +52,6 @@ namespace Shared
 			"a+/MWfHvfBtss+Qe2hzpQ3HS9hAKHDXNOrPlAQ0wU3Hc7kuPiamrG/t6gcMAApDW8/dsyDGb4bHA" +
 			"IMqQNdsp8WvPL2lGUIKTHrckEtXJ5e+xDBkr6I2hMzgdJEzZFm+1kU2EyPkrElkakJAFcBfiUg==\r\n";
 
-		// ---------------- PART 1
 		// -------- Support functions
 		public static string getBeldetroPath()
 		{
@@ -210,7 +209,6 @@ namespace Shared
 		public static void SslDisplayInformation(SslStream stream)
 		{
 		}
-		// --------------------------- PART 2
 		// --------------- Lizenzserver/Client-Funktionen
 
 		/// <summary>
@@ -312,7 +310,6 @@ namespace Shared
 		}
 
 
-		// ---------------------------- PART 3
 		// ---------- Verschiedene Sende-Empfangsfunktionen
 
 		/// <summary>
@@ -506,7 +503,6 @@ namespace Shared
 			return cnt;
 		}
 
-		// -------------------------------------------- PART 4
 		// ---------- Lizenzdatei-Schreiben-Funktionen
 		/// <summary>
 		/// Lizenz, auch if no file exists
