@@ -87,7 +87,7 @@ public sealed class NoticeForm : Form
         this.btnLicence.TabIndex = 3;
         this.btnLicence.Text = StringTable.Get(555716357);
         this.btnLicence.UseVisualStyleBackColor = true;
-        this.btnLicence.Click += new System.EventHandler(this.registerForm_btnLicence);
+        this.btnLicence.Click += new System.EventHandler(this.btnLicence_Click);
         // 
         // btnContact
         // 
@@ -133,7 +133,7 @@ public sealed class NoticeForm : Form
         this.btnMail.TabIndex = 6;
         this.btnMail.Text = StringTable.Get(555716485);
         this.btnMail.UseVisualStyleBackColor = true;
-        this.btnMail.Click += new System.EventHandler(this.registerForm_btnMail);
+        this.btnMail.Click += new System.EventHandler(this.btnMail_Click);
         // 
         // NoticeForm
         // 
@@ -162,11 +162,11 @@ public sealed class NoticeForm : Form
 
     #endregion
 
-    private void registerForm_btnLicence(object sender, EventArgs e)
+    private void btnLicence_Click(object sender, EventArgs e)
     {
     }
 
-    private void registerForm_btnMail(object sender, EventArgs e)
+    private void btnMail_Click(object sender, EventArgs e)
     {
     }
 }
