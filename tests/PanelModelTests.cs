@@ -78,7 +78,7 @@ public class GroupManagerTests
 	}
 
 	[Fact]
-	public void RemoveGroupMovesMembersToUnassignedAndRefusesBuiltIns()
+	public void RemoveGroupMovesMembersToIsolationAndRefusesBuiltIns()
 	{
 		GroupManager gm = WithComputers();
 		Assert.False(gm.RemoveGroup(Group.DefaultGroupName));
